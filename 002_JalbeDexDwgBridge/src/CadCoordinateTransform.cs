@@ -75,7 +75,7 @@ internal static class CadCoordinateTransform
         CadVec3 p = Vec(point);
         // The override replaces only an exactly zero Z, so an elevation that is already stored is
         // never overwritten.
-        if (elevationOverride is double e && Math.Abs(p.Z) < 1e-15) p.Z = e;
+        if (elevationOverride is double e && Math.Abs(p.Z) < 1e-15) p = p with { Z = e };
         return Basis(entity).Point(p);
     }
 

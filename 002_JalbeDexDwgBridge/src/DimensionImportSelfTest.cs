@@ -16,8 +16,8 @@ internal static class DimensionImportSelfTest
     {
         // The single layer map {"0"→0} is the smallest context that lets an item be built outside
         // a real drawing.
-        DwgItem item = WorkClassifier.CreateItem(d, -1, 0, new Dictionary<string, uint> { ["0"] = 0 });
-        bool ok = EntityNormalizer.TryNormalizeEntity(item, new(), out NEntity n, out PendingDiagnostic? ex);
+        EntityWorkItem item = WorkClassifier.CreateItem(d, -1, 0, new Dictionary<string, uint> { ["0"] = 0 });
+        bool ok = EntityNormalizer.TryNormalizeEntity(item, new Dictionary<string, int>(), out NEntity n, out PendingDiagnostic? ex);
         Check(ok, ex?.Message ?? "DIM normalization failed");
         return n;
     }
@@ -110,9 +110,9 @@ internal static class DimensionImportSelfTest
             DefinitionPoint = new XYZ(0,30,0), TextMiddlePoint = new XYZ(50,36,0),
             Style = new DimensionStyle("HOSPITAL-DIM") // ACadSharp 3.3.13 DXF reader shape
         };
-        DwgItem tableItem = WorkClassifier.CreateItem(fromTable, -1, 0,
+        EntityWorkItem tableItem = WorkClassifier.CreateItem(fromTable, -1, 0,
             new Dictionary<string, uint> { ["0"] = 0 });
-        Check(EntityNormalizer.TryNormalizeEntity(tableItem, new(), out NEntity fromTableOut,
+        Check(EntityNormalizer.TryNormalizeEntity(tableItem, new Dictionary<string, int>(), out NEntity fromTableOut,
             out PendingDiagnostic? tableEx, null, registry),
             tableEx?.Message ?? "table DIMSTYLE resolution failed");
         Check(fromTableOut.DimStyle == "HOSPITAL-DIM" &&
@@ -129,7 +129,7 @@ internal static class DimensionImportSelfTest
         };
         // A style name missing from the table must still produce the entity and keep its own name.
         Check(EntityNormalizer.TryNormalizeEntity(WorkClassifier.CreateItem(unresolved,
-            -1, 0, new Dictionary<string, uint> { ["0"] = 0 }), new(), out NEntity unresolvedOut,
+            -1, 0, new Dictionary<string, uint> { ["0"] = 0 }), new Dictionary<string, int>(), out NEntity unresolvedOut,
             out _, null, registry),
             "unresolved DIM must remain visible");
         Check(unresolvedOut.DimStyle == "MISSING-STYLE",

@@ -758,7 +758,7 @@ namespace JalbeDex.DwgBridge
                 var p = ReadRequiredCoordinate(CadAccess.Get(source, "Location") ?? CadAccess.Get(source, "Point") ?? source,
                     "POLYLINE handle=" + x.Handle + " vertex");
                 // For 2D polylines a zero vertex Z takes the polyline's elevation.
-                if (!spatial && Math.Abs(p.Z) < 1e-15) p.Z = elevation;
+                if (!spatial && Math.Abs(p.Z) < 1e-15) p = p with { Z = elevation };
                 sourceVerts.Add((p, CadAccess.Double(CadAccess.Get(source, "Bulge"), 0)));
             }
             if (spatial)

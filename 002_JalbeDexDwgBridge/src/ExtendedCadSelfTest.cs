@@ -16,7 +16,7 @@ internal static class ExtendedCadSelfTest
     /// Normalizes one entity with a single layer "0" mapped to 0 and throws the normalizer's own
     /// message when it refuses the entity.
     /// </summary>
-    private static NEntity Normalize(object entity) { if (!EntityNormalizer.TryNormalizeEntity(WorkClassifier.CreateItem(entity,-1,0,new(){{"0",0u}}),new(),out var n,out var d))throw new InvalidDataException(d?.Message??"normalization failed");return n; }
+    private static NEntity Normalize(object entity) { if (!EntityNormalizer.TryNormalizeEntity(WorkClassifier.CreateItem(entity,-1,0,new Dictionary<string,uint>{{"0",0u}}),new Dictionary<string,int>(),out var n,out var d))throw new InvalidDataException(d?.Message??"normalization failed");return n; }
     internal static void Run(string output)
     {
         Directory.CreateDirectory(output);
@@ -36,7 +36,7 @@ internal static class ExtendedCadSelfTest
         Check(expected.SequenceEqual(actualOrder)&&sdk.GetSorterHandle(ents[0])==firstKey,"indexed painter order changed ties, fallback handles, or duplicate sorters");
         // Runs in parallel so the drawing-order cache is read concurrently; each entity's position
         // must be its 1-based index in the sorted order.
-        Parallel.For(0,ents.Length,i=>Check(CadAccess.DrawingOrder(actualOrder[i])==i+1,"parallel painter cache changed order"));
+        Parallel.For(0,ents.Length,i=>Check(CadAccess.DrawingOrder(actualOrder[i])==(ulong)i+1,"parallel painter cache changed order"));
         Console.WriteLine($"Painter order: 3000 entities, missing/tied/duplicate keys exact; SDK {classic:F3} ms, indexed {indexed:F3} ms");
         // The Z values are chosen so that any rounding or float conversion would change their
         // bits.

@@ -213,8 +213,8 @@ internal static class ParallelNormalizer
 
         private static bool CacheFriendlyFixed(in EntityWorkItem item) =>
             !item.PrecisionHatch &&
-            item.Kind is StagedType.Point or StagedType.LwPolyline or StagedType.Line
-                or StagedType.Ellipse or StagedType.Insert;
+            item.Kind is StagedType.Point or StagedType.Polyline or StagedType.Line
+                or StagedType.Insert;
 
         internal void RunPartition(IReadOnlyList<EntityWorkItem> items, WorkPartition partition)
         {

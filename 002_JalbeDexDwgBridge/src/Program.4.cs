@@ -12,7 +12,7 @@ using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using CSMath;
 using Entity = ACadSharp.Entities.Entity;
-using ACadText = ACadSharp.Entities.Text;
+using ACadText = ACadSharp.Entities.TextEntity;
 
 namespace JalbeDex.DwgBridge {
 static class StretchImportSelfTest {
@@ -24,7 +24,7 @@ static class StretchImportSelfTest {
   static NEntity Normalize(object entity){var item=WorkClassifier.CreateItem(entity,-1,0,new Dictionary<string,uint>{["0"]=0});var n=EntityNormalizer.TryNormalizeEntity(item,new Dictionary<string,int>(),out NEntity v,out var d);Check(n,d?.Message??"Normalization failed");return v;}
   internal static void Run(){
     var poly=new LwPolyline();poly.Vertices.Add(new(){Location=new(0,0),Bulge=.5,StartWidth=2,EndWidth=3});poly.Vertices.Add(new(){Location=new(10,0),StartWidth=4,EndWidth=5});
-    var v=Normalize(poly);Check(v.Points[0].Bulge==.5,"bulge lost");
+    var v=Normalize(poly);Check(v.Points[0].Z==.5,"bulge lost");
     // A polyline with per-vertex widths must keep a source blob of kind 6, since the widths are
     // read back from it.
     Check(v.Source?.Kind==6,"variable width source missing");

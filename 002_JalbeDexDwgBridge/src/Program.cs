@@ -34,3 +34,4 @@ internal sealed record NLayer(
 /// When omitted, DynamicRootBlock is -1 and Z is 0.0.
 /// </summary>
 internal sealed record NBlock(string Name, double X, double Y, string Handle, bool Xref, bool Overlay, string XrefPath, int DynamicRootBlock = -1, double Z = 0.0);
+internal sealed record NClipBoundary(bool Enabled, bool Inverted, (double X, double Y)[] Points);
