@@ -20,7 +20,7 @@ internal static class PatchV1538vTests {
         // Each style row yields a name key and a "#" key, so three rows must give six entries. The
         // BigFont file is joined after the main font with a comma, and an empty BigFont adds
         // nothing.
-        var parsed=EntityNormalizer.ReadTextStyles(new(string,string,string,string)[]{("PLAN_LABEL","plan.shx","whgtxt.shx","21"),("STRUCT_LABEL","struct.shx","","22"),("LEGACY_BARE_SHX","romans","","23")});
+        var parsed=EntityNormalizer.ReadTextStyles(new{TextStyles=new(string,string,string,string)[]{("PLAN_LABEL","plan.shx","whgtxt.shx","21"),("STRUCT_LABEL","struct.shx","","22"),("LEGACY_BARE_SHX","romans","","23")}.Select(s=>new{Name=s.Item1,Filename=s.Item2,BigFontFilename=s.Item3,Handle=s.Item4})});
         if(parsed.Count!=6 || parsed["PLAN_LABEL"]!="plan.shx,whgtxt.shx" || parsed["STRUCT_LABEL"]!="struct.shx" || parsed["#21"]!="plan.shx,whgtxt.shx" || parsed["LEGACY_BARE_SHX"]!="romans") throw new Exception("multiple STYLE records or BigFont were collapsed");
         doc.Entities.Add(new TextEntity{Value="SHX transfer",InsertPoint=new XYZ(2,3,0),Height=2});
         var source=Path.Combine(output,"bridge-source.dwg"); using(var writer=new DwgWriter(source,doc)) writer.Write();
@@ -49,6 +49,6 @@ internal static class PatchV1538vTests {
     /// <summary>
     /// Builds an XData record under the block-rep tag, with each handle stored as group code 1005.
     /// </summary>
-    internal static object Tagged(params string[] handles)=>new(string,(int,string)[])[]{("AcDbBlockRepBTag",handles.Select(h=>(1005,h)).ToArray())};
+    internal static object Tagged(params string[] handles)=>new{ExtendedData=new(string,(int,string)[])[]{("AcDbBlockRepBTag",handles.Select(h=>(1005,h)).ToArray())}.Select(x=>new{Key=x.Item1,Value=new{Records=x.Item2.Select(r=>new{Code=r.Item1,Value=r.Item2})}})};
 }
 }

@@ -108,20 +108,33 @@ public class CadDocument
 	public ObjectCollection<Group> Groups { get; }
 	public DataStorage DataStorage { get; } = new();
 
-	public CadDocument()
+	public CadDocument() : this(true) { }
+
+	/// <summary>A document with no entries when <paramref name="defaults"/> is false; readers fill it, then add the defaults that the file lacked.</summary>
+	internal CadDocument(bool defaults)
 	{
 		Header = new CadHeader(this);
 		LineTypes = new Table<LineType>(this); Layers = new Table<Layer>(this); TextStyles = new Table<TextStyle>(this);
 		DimensionStyles = new Table<DimensionStyle>(this); BlockRecords = new Table<BlockRecord>(this);
 		Groups = new ObjectCollection<Group>(this);
-		foreach (var name in new[] { "ByBlock", "ByLayer", "Continuous" }) LineTypes.Add(new LineType(name));
-		Layers.Add(new Layer("0"));
-		TextStyles.Add(new TextStyle("Standard"));
-		DimensionStyles.Add(new DimensionStyle("Standard"));
-		BlockRecords.Add(BlockRecord.ModelSpace);
-		BlockRecords.Add(BlockRecord.PaperSpace);
-		UpdateCollections(true, true);
+		MLineStyles = new MLineStyleCollection(this);
+		if (defaults) AddMissingDefaults();
 	}
+
+	internal void AddMissingDefaults()
+	{
+		foreach (var name in new[] { "ByBlock", "ByLayer", "Continuous" }) Join(LineTypes, new LineType(name));
+		Join(Layers, new Layer("0"));
+		Join(TextStyles, new TextStyle("Standard"));
+		Join(DimensionStyles, new DimensionStyle("Standard"));
+		Join(BlockRecords, BlockRecord.ModelSpace);
+		Join(BlockRecords, BlockRecord.PaperSpace);
+		MLineStyles.CreateDefaults();
+	}
+
+	/// <summary>Handles up to <paramref name="last"/> are left to the file being read.</summary>
+	internal void ReserveHandles(ulong last) => nextHandle = Math.Max(nextHandle, last + 1);
+	internal ulong NextFreeHandle => nextHandle;
 
 	public BlockRecord ModelSpace => BlockRecords.TryGetValue(BlockRecord.ModelSpaceName, out var b) ? b : null;
 	public BlockRecord PaperSpace => BlockRecords.TryGetValue(BlockRecord.PaperSpaceName, out var b) ? b : null;
@@ -134,7 +147,7 @@ public class CadDocument
 		if (createDictionaries && MLineStyles == null) { MLineStyles = new MLineStyleCollection(this); MLineStyles.CreateDefaults(); }
 	}
 
-	internal CadObject GetObject(ulong handle) => objects.GetValueOrDefault(handle);
+	internal IEnumerable<CadObject> Objects => objects.Values;
 
 	/// <summary>
 	/// Adds an object to the document: it keeps its handle when that is free, else gets a new one;

@@ -1,4 +1,10 @@
 // Part of the stand-in for the ACadSharp library: the DXF and stand-in DWG readers and writers.
+// The stand-in DWG is the version tag on its first line, then the same group-code text as a DXF.
+using System.Globalization;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+
 namespace ACadSharp.IO;
 
 public enum NotificationType { None, NotImplemented, Warning, Error }
@@ -14,21 +20,53 @@ public delegate void NotificationEventHandler(object sender, NotificationEventAr
 
 public class DxfReader : IDisposable
 {
-	public DxfReader(string path, NotificationEventHandler notification = null) { }
+	protected readonly string Path;
+	public DxfReader(string path, NotificationEventHandler notification = null)
+	{
+		Path = path;
+		if (notification != null) OnNotification += notification;
+	}
 	public event NotificationEventHandler OnNotification;
-	public CadDocument Read() => throw new NotImplementedException();
+	public virtual CadDocument Read() => Decode(File.ReadAllLines(Path, Encoding.UTF8), 0);
+	protected CadDocument Decode(string[] lines, int start) =>
+		new DxfTextReader(lines, start, (message, type) => OnNotification?.Invoke(this, new NotificationEventArgs(message, type))).Read();
 	public void Dispose() { }
 }
-public class DwgReader : DxfReader { public DwgReader(string path, NotificationEventHandler notification = null) : base(path, notification) { } }
+
+public class DwgReader : DxfReader
+{
+	public DwgReader(string path, NotificationEventHandler notification = null) : base(path, notification) { }
+	/// <summary>Reads a stand-in DWG; a file that does not start with a version tag (such as a binary DWG) is refused.</summary>
+	public override CadDocument Read()
+	{
+		var lines = File.ReadAllLines(Path, Encoding.UTF8);
+		var tag = lines.Length > 0 ? lines[0].Trim() : string.Empty;
+		if (!Enum.TryParse<ACadVersion>(tag, out var version) || version == ACadVersion.Unknown || !tag.StartsWith("AC1", StringComparison.Ordinal))
+			throw new InvalidDataException($"{System.IO.Path.GetFileName(Path)} is not a stand-in DWG (no version tag on its first line); the ACadSharp stand-in does not read the binary DWG format");
+		var document = Decode(lines, 1);
+		document.Header.Version = version;
+		return document;
+	}
+}
+
 public class DxfWriter : IDisposable
 {
-	public DxfWriter(string path, CadDocument document, bool binary) { }
-	public void Write() => throw new NotImplementedException();
+	private readonly string path;
+	private readonly CadDocument document;
+	public DxfWriter(string path, CadDocument document, bool binary)
+	{
+		if (binary) throw new NotSupportedException("The ACadSharp stand-in writes ASCII DXF only");
+		this.path = path; this.document = document;
+	}
+	public void Write() => File.WriteAllText(path, DxfTextWriter.Write(document), new UTF8Encoding(false));
 	public void Dispose() { }
 }
+
 public class DwgWriter : IDisposable
 {
-	public DwgWriter(string path, CadDocument document) { }
-	public void Write() => throw new NotImplementedException();
+	private readonly string path;
+	private readonly CadDocument document;
+	public DwgWriter(string path, CadDocument document) { this.path = path; this.document = document; }
+	public void Write() => File.WriteAllText(path, document.Header.Version + "\n" + DxfTextWriter.Write(document), new UTF8Encoding(false));
 	public void Dispose() { }
 }

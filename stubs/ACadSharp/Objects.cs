@@ -66,6 +66,7 @@ namespace ACadSharp.Objects
 		private readonly List<Sorter> _sorters = new();
 		private readonly Dictionary<Entity, ulong> keys = new(ReferenceEqualityComparer.Instance);
 		internal SortEntitiesTable(BlockRecord block) { Owner = block; }
+		internal IEnumerable<Sorter> Entries => _sorters;
 		public override string ObjectName => "SORTENTSTABLE";
 		/// <summary>Gives an entity its sort key; an entity that has one keeps its first.</summary>
 		public void Add(Entity entity, ulong sortHandle)
