@@ -85,7 +85,7 @@ internal static class DimStyleAudit
                 missingResolvedStyles = unresolved,
                 nonStandardExternal,
                 missingResolvedFonts = missingFonts
-            }, note = "Original DWG DIMSTYLE table is authoritative; external .dim files are optional and not automatically imported." }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }),
+            }, note = "Original DWG DIMSTYLE table is authoritative; external .dim files are optional and not automatically imported." }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals }),
             new System.Text.UTF8Encoding(false));
         Console.WriteLine($"DIMSTYLE audit: table={styles.Length}, dimensions={rows.Count}, output={output}");
     }

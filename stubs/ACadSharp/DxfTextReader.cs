@@ -291,7 +291,7 @@ internal sealed class DxfTextReader
 				{
 					if (code == 70) lw.IsClosed = (DxfSchema.Integer(value) & 1) != 0;
 					else if (code == 10) lw.Vertices.Add(new LwPolyline.Vertex { Location = new XY(DxfSchema.Number(value), 0) });
-					else if (lw.Vertices.Count == 0) continue;
+					if (lw.Vertices.Count == 0) continue;
 					var v = lw.Vertices[^1];
 					switch (code)
 					{
