@@ -26,20 +26,19 @@ internal sealed class Arguments
         {
             if (args[i] == "--bounded-memory") { result.BoundedMemory = true; continue; }
             if (i + 1 >= args.Length) return null;
-            string value = args[++i];
-            bool ok = args[i - 1] switch
+            string option = args[i], value = args[++i];
+            switch (option)
             {
-                "--input" => (result.Input = value).Length > 0,
-                "--output" => (result.Output = value).Length > 0,
-                "--request-id" => ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.RequestId),
-                "--workers" => int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.Workers),
-                "--batch-entities" => int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.BatchEntities) && result.BatchEntities > 0,
-                "--diagnostics-log" => (result.DiagnosticsLog = value).Length > 0,
-                "--heartbeat" => (result.Heartbeat = value).Length > 0,
-                "--error-log" => (result.ErrorLog = value).Length > 0,
-                _ => false,
-            };
-            if (!ok) return null;
+                case "--input": result.Input = value; break;
+                case "--output": result.Output = value; break;
+                case "--diagnostics-log": result.DiagnosticsLog = value; break;
+                case "--heartbeat": result.Heartbeat = value; break;
+                case "--error-log": result.ErrorLog = value; break;
+                case "--request-id" when ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.RequestId): break;
+                case "--workers" when int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.Workers): break;
+                case "--batch-entities" when int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result.BatchEntities): break;
+                default: return null;
+            }
         }
         return result.Input.Length > 0 && result.Output.Length > 0 ? result : null;
     }

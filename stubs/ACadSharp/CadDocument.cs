@@ -42,7 +42,6 @@ public readonly struct Color
 	public static Color ByBlock => new(0);
 	public static Color FromTrueColor(int rgb) => new(rgb, true);
 	public bool IsByLayer => Index == 256;
-	public bool IsByBlock => Index == 0;
 	/// <summary>The true colour as 0xRRGGBB, or -1 for an ACI colour.</summary>
 	public int TrueColor => IsTrueColor ? rgb : -1;
 	private int Rgb => IsTrueColor ? rgb : Palette[Index is > 0 and < 256 ? Index : 7];
@@ -188,7 +187,6 @@ public class ObjectCollection<T> : IEnumerable<T> where T : CadObject
 	private readonly List<T> items = new();
 	private readonly CadDocument document;
 	internal ObjectCollection(CadDocument document) { this.document = document; }
-	public int Count => items.Count;
 	public void Add(T item) { items.Add(item); document.Register(item); }
 	public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -30,7 +30,7 @@ internal static class DxfSchema
 		[typeof(Polyline3D)] = Of<Polyline3D>("70 Flags", "210 Normal"),
 		[typeof(Spline)] = Of<Spline>("70 Flags", "71 Degree", "12 StartTangent", "13 EndTangent", "210 Normal"),
 		[typeof(TextEntity)] = Of<TextEntity>(Text),
-		[typeof(AttributeDefinition)] = Of<AttributeDefinition>(Text.Append("2 Tag").Append("3 Prompt").ToArray()),
+		[typeof(AttributeDefinition)] = Of<AttributeDefinition>(Text.Append("2 Tag").ToArray()),
 		[typeof(AttributeEntity)] = Of<AttributeEntity>(Text.Append("2 Tag").ToArray()),
 		[typeof(MText)] = Of<MText>("10 InsertPoint", "40 Height", "41 RectangleWidth", "50 Rotation deg", "7 Style", "1 Value", "210 Normal"),
 		[typeof(Insert)] = Of<Insert>("2 Block", "10 InsertPoint", "41 XScale", "42 YScale", "43 ZScale", "50 Rotation deg", "70 ColumnCount", "71 RowCount", "44 ColumnSpacing", "45 RowSpacing", "210 Normal"),

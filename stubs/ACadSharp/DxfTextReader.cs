@@ -331,7 +331,6 @@ internal sealed class DxfTextReader
 						case 13 or 23 or 33: v.Miter = Coordinate(v.Miter, code / 10 - 1, DxfSchema.Number(value)); break;
 						case 74: v.Segments.Add(segment = new MLine.Vertex.Segment()); break;
 						case 41: segment?.Parameters.Add(DxfSchema.Number(value)); break;
-						case 42: segment?.AreaFillParameters.Add(DxfSchema.Number(value)); break;
 					}
 				}
 				break;
@@ -460,9 +459,7 @@ internal sealed class DxfTextReader
 						string name = Value(data, 2);
 						if (!document.MLineStyles.TryGetValue(name, out var style)) { style = new MLineStyle(name) { Handle = handle }; document.MLineStyles.Add(style); }
 						style.Elements.Clear();
-						foreach (var (code, value) in data)
-							if (code == 49) style.Elements.Add(new MLineStyle.Element { Offset = DxfSchema.Number(value) });
-							else if (code == 62 && style.Elements.Count > 0) style.Elements[^1].Color = new Color((short)DxfSchema.Integer(value));
+						foreach (var (code, value) in data.Where(p => p.Code == 49)) style.Elements.Add(new MLineStyle.Element { Offset = DxfSchema.Number(value) });
 						break;
 					case "SORTENTSTABLE":
 						int first = data.FindIndex(p => p.Code == 331);

@@ -167,7 +167,7 @@ internal sealed class DxfTextWriter
 					foreach (var segment in v.Segments)
 					{
 						P(74, segment.Parameters.Count); foreach (var p in segment.Parameters) P(41, p);
-						P(75, segment.AreaFillParameters.Count); foreach (var p in segment.AreaFillParameters) P(42, p);
+						P(75, 0);
 					}
 				}
 				break;
@@ -271,7 +271,7 @@ internal sealed class DxfTextWriter
 		{
 			P(0, "MLINESTYLE"); H(5, style.Handle); H(330, styles); P(100, "AcDbMlineStyle"); P(2, style.Name); P(70, 0); P(3, string.Empty);
 			P(62, 256); P(51, 90.0); P(52, 90.0); P(71, style.Elements.Count);
-			foreach (var element in style.Elements) { P(49, element.Offset); P(62, element.Color.Index); P(6, "BYLAYER"); }
+			foreach (var element in style.Elements) { P(49, element.Offset); P(62, 256); P(6, "BYLAYER"); }
 		}
 		foreach (var record in document.BlockRecords.Where(b => b.SortEntitiesTable != null))
 		{

@@ -255,7 +255,6 @@ public class AttributeDefinition : TextEntity
 {
 	public override string ObjectName => "ATTDEF";
 	public string Tag { get; set; } = string.Empty;
-	public string Prompt { get; set; } = string.Empty;
 }
 
 public class AttributeEntity : TextEntity
@@ -280,8 +279,6 @@ public class MText : Entity
 
 public class Insert : Entity
 {
-	public Insert() { }
-	public Insert(BlockRecord block) { Block = block; }
 	public override string ObjectName => "INSERT";
 	public BlockRecord Block { get; set; }
 	public XYZ InsertPoint { get; set; }
@@ -310,7 +307,7 @@ public class MLine : Entity
 {
 	public class Vertex
 	{
-		public class Segment { public List<double> Parameters { get; } = new(); public List<double> AreaFillParameters { get; } = new(); }
+		public class Segment { public List<double> Parameters { get; } = new(); }
 		public XYZ Position { get; set; }
 		public XYZ Direction { get; set; }
 		public XYZ Miter { get; set; }

@@ -15,11 +15,7 @@ namespace ACadSharp.Objects
 
 	public class MLineStyle : CadObject
 	{
-		public class Element
-		{
-			public double Offset { get; set; }
-			public Color Color { get; set; } = Color.ByLayer;
-		}
+		public class Element { public double Offset { get; set; } }
 		public MLineStyle(string name) { Name = name; }
 		public override string ObjectName => "MLINESTYLE";
 		public string Name { get; set; }

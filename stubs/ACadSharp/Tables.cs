@@ -18,7 +18,6 @@ namespace ACadSharp.Tables.Collections
 		public int Count => items.Count;
 		public T this[string name] => byName.TryGetValue(name, out var entry) ? entry : throw new KeyNotFoundException(name);
 		public bool TryGetValue(string name, out T entry) => byName.TryGetValue(name ?? string.Empty, out entry);
-		public bool Contains(string name) => byName.ContainsKey(name ?? string.Empty);
 		public void Add(T entry)
 		{
 			if (!byName.TryAdd(entry.Name, entry)) throw new ArgumentException($"{entry.ObjectName} {entry.Name} already exists");
@@ -140,7 +139,6 @@ namespace ACadSharp.Tables
 			entity.Owner = owner;
 			owner.Document?.Register(entity);
 		}
-		public void AddRange(IEnumerable<Entity> entities) { foreach (var entity in entities) Add(entity); }
 		public bool Remove(Entity entity)
 		{
 			if (!items.Remove(entity)) return false;

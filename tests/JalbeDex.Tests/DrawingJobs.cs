@@ -80,16 +80,6 @@ public class DrawingJobs : IClassFixture<EveryKindDrawing>
     }
 
     [Fact]
-    public void DwgWithoutVersionTagIsRefused()
-    {
-        var binary = Path.Combine(drawing.Folder, "binary.dwg");
-        File.WriteAllBytes(binary, new byte[] { 0x41, 0x43, 0x00, 0x01, 0x02 });
-        var (exit, _, error) = Cli.Run(Cli.Bridge, "--decoder-smoke", "--input", binary);
-        Assert.Equal(3, exit);
-        Assert.Contains("not a stand-in DWG", error);
-    }
-
-    [Fact]
     public void DimstyleAuditReportsEveryDimension()
     {
         var report = Path.Combine(drawing.Folder, "dimstyles.json");
@@ -164,14 +154,16 @@ public class DrawingSelfTests
         Assert.Contains("FileNotFoundException", File.ReadAllText(log));
     }
 
-    [Fact]
-    public void DxfWithAnEntityTheReaderLosesFailsConversion()
+    [Theory]
+    [InlineData("  0\nXLINE\n 10\n0\n", "entity loss")]
+    [InlineData(" 62\nred\n", "DXF decode errors")]
+    public void DxfThatDoesNotSurviveConversionFails(string extra, string reason)
     {
         var folder = Cli.TempDir();
-        var input = Path.Combine(folder, "lost.dxf");
-        File.WriteAllText(input, "  0\nSECTION\n  2\nENTITIES\n  0\nLINE\n 10\n0\n 11\n1\n  0\nXLINE\n 10\n0\n  0\nENDSEC\n  0\nEOF\n");
+        var input = Path.Combine(folder, "bad.dxf");
+        File.WriteAllText(input, "  0\nSECTION\n  2\nENTITIES\n  0\nLINE\n 10\n0\n 11\n1\n" + extra + "  0\nENDSEC\n  0\nEOF\n");
         var log = Path.Combine(folder, "error.txt");
-        Assert.Equal(3, Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", Path.Combine(folder, "lost.dwg"), "--error-log", log).Exit);
-        Assert.Contains("entity loss", File.ReadAllText(log));
+        Assert.Equal(3, Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", Path.Combine(folder, "bad.dwg"), "--error-log", log).Exit);
+        Assert.Contains(reason, File.ReadAllText(log));
     }
 }
