@@ -168,7 +168,6 @@ public class CadDocument
 				break;
 			case Layer layer: layer.LineType = Join(LineTypes, layer.LineType); break;
 			case DimensionStyle style: style.Style = Join(TextStyles, style.Style); break;
-			case MLineStyle: case Group: break;
 		}
 	}
 

@@ -252,8 +252,7 @@ internal sealed class DxfTextReader
 			"MTEXT" => new MText(), "INSERT" => new Insert(), "MLINE" => new MLine(), "HATCH" => new Hatch(), "SOLID" => new Solid(),
 			"3DFACE" => new Face3D(), "RAY" => new Ray(), "WIPEOUT" => new Wipeout(), "REGION" => new Region(), "OLE2FRAME" => new Ole2Frame(),
 			"VIEWPORT" => new Viewport(),
-			"DIMENSION" => DxfSchema.DimensionTypes.FirstOrDefault(t => t.Value == (Integer(data, 70) & 7)).Key is { } type && (Integer(data, 70) & 7) is < 5
-				? (Entity)Activator.CreateInstance(type) : null,
+			"DIMENSION" => DxfSchema.DimensionTypes.FirstOrDefault(t => t.Value == (Integer(data, 70) & 7)).Key is { } type ? (Entity)Activator.CreateInstance(type) : null,
 			_ => null,
 		});
 		if (entity == null)
