@@ -180,7 +180,7 @@ internal static class SpatialSourceMetadata
 			double num3 = CadCoordinateTransform.WorldRotation(CadCoordinateTransform.Basis(entity), CadAccess.Double(CadAccess.TryGet(entity, "Rotation"), 0.0), out var width, out var height);
 			Scalar("Text.Height", CadAccess.TryGet(entity, "Height"), 0.0);
 			Scalar("Text.StyleHeight", CadAccess.TryGet(obj, "Height"), 0.0);
-			Scalar("Text.StyleWidth", CadAccess.TryGet(obj, "WidthFactor"), 1.0);
+			Scalar("Text.StyleWidth", CadAccess.TryGet(obj, "Width"), 1.0);
 			Scalar("Text.WidthFactor", num2, 1.0);
 			// Effective width scales the factor by the basis aspect, e.g. factor 0.8 with height 2
 			// and width 1 gives 1.6; a near-zero width keeps the plain factor.

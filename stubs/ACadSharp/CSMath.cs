@@ -13,7 +13,6 @@ public struct XYZ
 	public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 	public static XYZ operator *(XYZ a, double s) => new(a.X * s, a.Y * s, a.Z * s);
 	public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-	public override string ToString() => $"{X},{Y},{Z}";
 }
 
 public struct XY
@@ -21,10 +20,6 @@ public struct XY
 	public double X { get; set; }
 	public double Y { get; set; }
 	public XY(double x, double y) { X = x; Y = y; }
-	public static XY operator +(XY a, XY b) => new(a.X + b.X, a.Y + b.Y);
-	public static XY operator -(XY a, XY b) => new(a.X - b.X, a.Y - b.Y);
-	public double GetLength() => Math.Sqrt(X * X + Y * Y);
-	public override string ToString() => $"{X},{Y}";
 }
 
 /// <summary>A 4x4 row-major matrix; a new one is the identity.</summary>

@@ -8,7 +8,7 @@ using ACadSharp.XData;
 
 namespace ACadSharp;
 
-public enum ACadVersion { Unknown, AC1009, AC1012, AC1014, AC1015, AC1018, AC1021, AC1024, AC1027, AC1032 }
+public enum ACadVersion { AC1009, AC1012, AC1014, AC1015, AC1018, AC1021, AC1024, AC1027, AC1032 }
 
 public abstract class CadObject
 {

@@ -14,7 +14,7 @@ internal static class DxfSchema
 {
 	internal static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 	private static readonly string[] Text = { "10 InsertPoint", "11 AlignmentPoint", "40 Height", "1 Value", "50 Rotation deg", "41 WidthFactor", "51 ObliqueAngle deg", "7 Style", "39 Thickness", "210 Normal" };
-	private static readonly string[] Dimension = { "3 Style", "1 Text", "11 TextMiddlePoint", "210 Normal" };
+	private static readonly string[] Dimension = { "3 Style", "1 Text", "11 TextMiddlePoint", "53 TextRotation deg", "210 Normal" };
 	private static readonly string[] Aligned = { "10 DefinitionPoint", "13 FirstPoint", "14 SecondPoint" };
 	private static readonly string[] Corners = { "10 FirstCorner", "11 SecondCorner", "12 ThirdCorner", "13 FourthCorner" };
 
@@ -35,7 +35,6 @@ internal static class DxfSchema
 		[typeof(MText)] = Of<MText>("10 InsertPoint", "40 Height", "41 RectangleWidth", "50 Rotation deg", "7 Style", "1 Value", "210 Normal"),
 		[typeof(Insert)] = Of<Insert>("2 Block", "10 InsertPoint", "41 XScale", "42 YScale", "43 ZScale", "50 Rotation deg", "70 ColumnCount", "71 RowCount", "44 ColumnSpacing", "45 RowSpacing", "210 Normal"),
 		[typeof(MLine)] = Of<MLine>("2 Style", "40 ScaleFactor", "210 Normal"),
-		[typeof(Hatch)] = Array.Empty<DxfField>(),
 		[typeof(Solid)] = Of<Solid>(Corners.Append("39 Thickness").Append("210 Normal").ToArray()),
 		[typeof(Face3D)] = Of<Face3D>(Corners.Append("70 Flags").ToArray()),
 		[typeof(Ray)] = Of<Ray>("10 StartPoint", "11 Direction"),
@@ -48,6 +47,8 @@ internal static class DxfSchema
 		[typeof(DimensionRadius)] = Of<DimensionRadius>(Dimension.Append("10 AngleVertex").Append("15 DefinitionPoint").ToArray()),
 		[typeof(DimensionDiameter)] = Of<DimensionDiameter>(Dimension.Append("10 DefinitionPoint").Append("15 AngleVertex").ToArray()),
 		[typeof(DimensionAngular2Line)] = Of<DimensionAngular2Line>(Dimension.Concat(Aligned).Append("15 AngleVertex").Append("16 DimensionArc").ToArray()),
+		[typeof(DimensionAngular3Point)] = Of<DimensionAngular3Point>("3 Style"),
+		[typeof(DimensionOrdinate)] = Of<DimensionOrdinate>("3 Style"),
 		[typeof(TextStyle)] = Of<TextStyle>("40 Height", "41 Width", "3 Filename", "4 BigFontFilename"),
 		[typeof(DimensionStyle)] = Of<DimensionStyle>("3 PostFix", "40 ScaleFactor", "41 ArrowSize", "42 ExtensionLineOffset", "44 ExtensionLineExtension",
 			"46 DimensionLineExtension", "140 TextHeight", "144 LinearScaleFactor", "147 DimensionLineGap", "75 SuppressFirstExtensionLine",
@@ -56,11 +57,11 @@ internal static class DxfSchema
 			"282 SuppressSecondDimensionLine"),
 	};
 
-	/// <summary>The DIMENSION type codes (group 70, low bits) of the supported kinds.</summary>
+	/// <summary>The DIMENSION type codes (group 70, low bits); types 5 and 6 are kept as they came.</summary>
 	internal static readonly Dictionary<Type, int> DimensionTypes = new()
 	{
 		[typeof(DimensionLinear)] = 0, [typeof(DimensionAligned)] = 1, [typeof(DimensionAngular2Line)] = 2,
-		[typeof(DimensionDiameter)] = 3, [typeof(DimensionRadius)] = 4,
+		[typeof(DimensionDiameter)] = 3, [typeof(DimensionRadius)] = 4, [typeof(DimensionAngular3Point)] = 5, [typeof(DimensionOrdinate)] = 6,
 	};
 
 	private static DxfField[] Of<T>(params string[] specs) => specs.Select(spec =>

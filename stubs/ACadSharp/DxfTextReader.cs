@@ -31,7 +31,7 @@ internal sealed class DxfTextReader
 		{
 			if (!int.TryParse(lines[i].Trim(), out int code)) { notify($"Malformed group code '{lines[i]}' at line {i + 1}", NotificationType.Error); continue; }
 			pairs.Add((code, lines[i + 1]));
-			if (code == 5 && ulong.TryParse(lines[i + 1].Trim(), System.Globalization.NumberStyles.HexNumber, null, out var handle)) last = Math.Max(last, handle);
+			if (code is 5 or 105 && ulong.TryParse(lines[i + 1].Trim(), System.Globalization.NumberStyles.HexNumber, null, out var handle)) last = Math.Max(last, handle);
 		}
 		document.ReserveHandles(last);
 	}
@@ -108,12 +108,12 @@ internal sealed class DxfTextReader
 		position++;
 	}
 
-	/// <summary>Sets an object's handle, schema fields and XData from its group codes.</summary>
+	/// <summary>Sets an object's handle (a DIMSTYLE's is group 105), schema fields and XData from its group codes.</summary>
 	private void Common(CadObject item, string name, Pairs data)
 	{
 		foreach (var (code, value) in data)
 		{
-			if (code == 5 && item.Handle == 0) Try(name + " handle", () => item.Handle = DxfSchema.Handle(value));
+			if (code == (item is DimensionStyle ? 105 : 5) && item.Handle == 0) Try(name + " handle", () => item.Handle = DxfSchema.Handle(value));
 			else if (DxfSchema.Find(item.GetType(), code) is { } field) Try($"{name} group code {code}", () => DxfSchema.Assign(item, field, code, value));
 		}
 		ExtendedData current = null;
@@ -192,7 +192,7 @@ internal sealed class DxfTextReader
 			var record = Record(Value(data, 2));
 			Try("BLOCK " + record.Name, () =>
 			{
-				record.Flags = (BlockTypeFlags)Integer(data, 70);
+				record.Flags = (short)Integer(data, 70);
 				record.BlockEntity.XrefPath = Value(data, 1);
 				var basePoint = new XYZ();
 				foreach (var (code, value) in data.Where(p => p.Code is 10 or 20 or 30)) basePoint = Coordinate(basePoint, code / 10 - 1, DxfSchema.Number(value));
@@ -220,7 +220,6 @@ internal sealed class DxfTextReader
 						foreach (var (code, value) in data)
 							if (code is 10 or 20 or 30) vertex.Location = Coordinate(vertex.Location, code / 10 - 1, DxfSchema.Number(value));
 							else if (code == 42) vertex.Bulge = DxfSchema.Number(value);
-							else if (code == 70) vertex.Flags = (short)DxfSchema.Integer(value);
 					});
 					polyline?.Vertices.Add(vertex);
 					continue;
@@ -251,7 +250,8 @@ internal sealed class DxfTextReader
 			"SPLINE" => new Spline(), "TEXT" => new TextEntity(), "ATTDEF" => new AttributeDefinition(), "ATTRIB" => new AttributeEntity(),
 			"MTEXT" => new MText(), "INSERT" => new Insert(), "MLINE" => new MLine(), "HATCH" => new Hatch(), "SOLID" => new Solid(),
 			"3DFACE" => new Face3D(), "RAY" => new Ray(), "WIPEOUT" => new Wipeout(), "REGION" => new Region(), "OLE2FRAME" => new Ole2Frame(),
-			"VIEWPORT" => new Viewport(),
+			"VIEWPORT" => new Viewport(), "XLINE" => new XLine(), "TRACE" => new Trace(), "IMAGE" => new RasterImage(), "LEADER" => new Leader(),
+			"MULTILEADER" => new MultiLeader(), "BODY" => new Body(), "3DSOLID" => new Solid3D(),
 			"DIMENSION" => DxfSchema.DimensionTypes.FirstOrDefault(t => t.Value == (Integer(data, 70) & 7)).Key is { } type ? (Entity)Activator.CreateInstance(type) : null,
 			_ => null,
 		});
@@ -326,7 +326,6 @@ internal sealed class DxfTextReader
 					switch (code)
 					{
 						case 21 or 31: v.Position = Coordinate(v.Position, code / 10 - 1, DxfSchema.Number(value)); break;
-						case 12 or 22 or 32: v.Direction = Coordinate(v.Direction, code / 10 - 1, DxfSchema.Number(value)); break;
 						case 13 or 23 or 33: v.Miter = Coordinate(v.Miter, code / 10 - 1, DxfSchema.Number(value)); break;
 						case 74: v.Segments.Add(segment = new MLine.Vertex.Segment()); break;
 						case 41: segment?.Parameters.Add(DxfSchema.Number(value)); break;
@@ -339,6 +338,10 @@ internal sealed class DxfTextReader
 					else if (code == 24 && wipeout.ClipBoundaryVertices.Count > 0) wipeout.ClipBoundaryVertices[^1] = new XY(wipeout.ClipBoundaryVertices[^1].X, DxfSchema.Number(value));
 				break;
 			case Hatch hatch: ReadHatch(hatch, data); break;
+			case KeptEntity kept:
+				kept.Codes.AddRange(data.Where(p => p.Code < 1000 && p.Code is not (5 or 330 or 360 or 102 or 8 or 6 or 62 or 420 or 48 or 60 or 67) &&
+					!(p.Code == 100 && p.Value.Trim() == "AcDbEntity") && DxfSchema.Find(kept.GetType(), p.Code) == null));
+				break;
 		}
 	}
 
@@ -406,7 +409,7 @@ internal sealed class DxfTextReader
 						if (code == 10) e.Center = new XY(number, e.Center.Y); else if (code == 20) e.Center = new XY(e.Center.X, number);
 						else if (code == 11) e.MajorAxisEndPoint = new XY(number, e.MajorAxisEndPoint.Y); else if (code == 21) e.MajorAxisEndPoint = new XY(e.MajorAxisEndPoint.X, number);
 						else if (code == 40) e.MinorToMajorRatio = number; else if (code == 50) e.StartAngle = number * Radians;
-						else if (code == 51) e.EndAngle = number * Radians; else if (code == 73) e.IsCounterClockwise = number != 0;
+						else if (code == 51) e.EndAngle = number * Radians;
 						break;
 					case Hatch.BoundaryPath.Spline s:
 						if (code == 94) s.Degree = (int)number; else if (code == 40) s.Knots.Add(number); else if (code == 42) s.Weights.Add(number);

@@ -1,7 +1,6 @@
 // Part of the stand-in for the ACadSharp library: writes a document as ASCII DXF group codes.
 using System.Text;
 using ACadSharp.Entities;
-using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
 
@@ -99,7 +98,7 @@ internal sealed class DxfTextWriter
 		P(0, "TABLE"); P(2, name); H(5, next++); P(70, entries.Count());
 		foreach (var entry in entries)
 		{
-			P(0, name); H(5, entry.Handle); P(100, "AcDbSymbolTableRecord"); P(2, entry.Name); P(70, flags(entry));
+			P(0, name); H(entry is DimensionStyle ? 105 : 5, entry.Handle); P(100, "AcDbSymbolTableRecord"); P(2, entry.Name); P(70, flags(entry));
 			body(entry);
 			XData(entry);
 		}
@@ -111,7 +110,9 @@ internal sealed class DxfTextWriter
 		Table("LTYPE", document.LineTypes, _ => 0, _ => { P(3, string.Empty); P(72, 65); P(73, 0); P(40, 0.0); });
 		Table("LAYER", document.Layers, l => (l.IsFrozen ? 1 : 0) | (l.IsLocked ? 4 : 0), l =>
 		{
-			P(62, l.IsOff ? -Math.Abs((int)l.Color.Index) : l.Color.Index);
+			// A true colour has no index of its own: 62 carries white beside it, negative only when the layer is off.
+			short index = l.Color.IsTrueColor ? (short)7 : l.Color.Index;
+			P(62, l.IsOff ? -Math.Abs((int)index) : index);
 			if (l.Color.IsTrueColor) P(420, l.Color.TrueColor);
 			P(6, l.LineType?.Name ?? "Continuous"); P(290, l.IsPlottable); P(370, l.LineWeight);
 		});
@@ -163,7 +164,7 @@ internal sealed class DxfTextWriter
 				if (mline.Vertices.Count > 0) Point(10, mline.Vertices[0].Position);
 				foreach (var v in mline.Vertices)
 				{
-					Point(11, v.Position); Point(12, v.Direction); Point(13, v.Miter);
+					Point(11, v.Position); Point(13, v.Miter);
 					foreach (var segment in v.Segments)
 					{
 						P(74, segment.Parameters.Count); foreach (var p in segment.Parameters) P(41, p);
@@ -172,6 +173,7 @@ internal sealed class DxfTextWriter
 				}
 				break;
 			case Hatch hatch: WriteHatch(hatch); break;
+			case KeptEntity kept: foreach (var (code, value) in kept.Codes) P(code, value); break;
 			case Wipeout wipeout:
 				P(71, wipeout.ClipBoundaryVertices.Count == 2 ? 1 : 2); P(91, wipeout.ClipBoundaryVertices.Count);
 				foreach (var v in wipeout.ClipBoundaryVertices) Point(14, v);
@@ -184,7 +186,7 @@ internal sealed class DxfTextWriter
 				foreach (var v in polyline.Vertices)
 				{
 					P(0, "VERTEX"); H(5, next++); H(330, entity.Handle); P(100, "AcDbEntity"); P(8, entity.Layer?.Name ?? "0");
-					Point(10, v.Location); P(42, v.Bulge); P(70, v.Flags);
+					Point(10, v.Location); P(42, v.Bulge);
 				}
 				Seqend(entity);
 				break;
@@ -221,7 +223,7 @@ internal sealed class DxfTextWriter
 							break;
 						case Hatch.BoundaryPath.Ellipse ellipse:
 							P(72, 3); Point(10, ellipse.Center); Point(11, ellipse.MajorAxisEndPoint); P(40, ellipse.MinorToMajorRatio);
-							P(50, Degrees(ellipse.StartAngle)); P(51, Degrees(ellipse.EndAngle)); P(73, ellipse.IsCounterClockwise);
+							P(50, Degrees(ellipse.StartAngle)); P(51, Degrees(ellipse.EndAngle));
 							break;
 						case Hatch.BoundaryPath.Spline spline:
 							P(72, 4); P(94, spline.Degree); P(73, spline.Weights.Count > 0); P(74, 0); P(95, spline.Knots.Count); P(96, spline.ControlPoints.Count);
@@ -230,7 +232,6 @@ internal sealed class DxfTextWriter
 							P(97, spline.FitPoints.Count);
 							foreach (var f in spline.FitPoints) Point(11, f);
 							break;
-						case Hatch.BoundaryPath.Polyline nested: throw new NotSupportedException("A HATCH polyline boundary must be a path of its own");
 					}
 			}
 			P(97, 0);

@@ -76,18 +76,12 @@ public class LwPolyline : Entity
 		public double EndWidth { get; set; }
 	}
 	public override string ObjectName => "LWPOLYLINE";
-	public List<Vertex> Vertices { get; private set; } = new();
+	public List<Vertex> Vertices { get; } = new();
 	public double ConstantWidth { get; set; }
 	public double Elevation { get; set; }
 	public bool IsClosed { get; set; }
 	public XYZ Normal { get; set; } = XYZ.AxisZ;
 	public double Thickness { get; set; }
-	public override CadObject Clone()
-	{
-		var copy = (LwPolyline)base.Clone();
-		copy.Vertices = Vertices.Select(v => new Vertex { Location = v.Location, Bulge = v.Bulge, StartWidth = v.StartWidth, EndWidth = v.EndWidth }).ToList();
-		return copy;
-	}
 }
 
 /// <summary>A vertex of a POLYLINE; flag 1 of the polyline marks it closed, 8 a 3D polyline.</summary>
@@ -95,7 +89,6 @@ public class Vertex
 {
 	public XYZ Location { get; set; }
 	public double Bulge { get; set; }
-	public short Flags { get; set; }
 }
 
 public abstract class Polyline : Entity
@@ -103,7 +96,7 @@ public abstract class Polyline : Entity
 	public override string ObjectName => "POLYLINE";
 	public List<Vertex> Vertices { get; } = new();
 	public short Flags { get; set; }
-	public bool IsClosed { get => (Flags & 1) != 0; set => Flags = (short)(value ? Flags | 1 : Flags & ~1); }
+	public bool IsClosed => (Flags & 1) != 0;
 	public double Elevation { get; set; }
 	public XYZ Normal { get; set; } = XYZ.AxisZ;
 }
@@ -112,15 +105,14 @@ public class Polyline2D : Polyline { }
 
 public class Polyline3D : Polyline { public Polyline3D() { Flags = 8; } }
 
-[Flags] public enum SplineFlags : short { None = 0, Closed = 1, Periodic = 2, Rational = 4, Planar = 8, Linear = 16 }
-[Flags] public enum SplineFlags1 : short { None = 0, MethodFitPoints = 1, CloseFlag = 2, UseKnotParameter = 4 }
-public enum KnotParametrization : short { Chord = 0, SquareRoot = 1, Uniform = 2, Custom = 15 }
+[Flags] public enum SplineFlags1 : short { MethodFitPoints = 1, UseKnotParameter = 4 }
+public enum KnotParametrization : short { Chord = 0 }
 
 public class Spline : Entity
 {
 	public override string ObjectName => "SPLINE";
 	public int Degree { get; set; } = 3;
-	public SplineFlags Flags { get; set; }
+	public short Flags { get; set; }
 	public SplineFlags1 Flags1 { get; set; }
 	public KnotParametrization KnotParametrization { get; set; }
 	public List<XYZ> ControlPoints { get; private set; } = new();
@@ -139,11 +131,11 @@ public class Spline : Entity
 	}
 
 	/// <summary>
-	/// Interpolates the fit points with a clamped cubic through every fit point, its end tangents
-	/// given by StartTangent and EndTangent (or taken from the end chords when they are zero). The
-	/// first and last control points are the end fit points. False when there are fewer than two
-	/// distinct fit points, the degree is not 3, the system is singular, or more than
-	/// <paramref name="maxControlPoints"/> control points would be needed.
+	/// Interpolates the fit points, parametrized by chord length, with a clamped cubic through every
+	/// fit point, its end tangents given by StartTangent and EndTangent (or taken from the end chords
+	/// when they are zero). The first and last control points are the end fit points. False when
+	/// there are fewer than two distinct fit points, the degree is not 3, the system is singular, or
+	/// more than <paramref name="maxControlPoints"/> control points would be needed.
 	/// </summary>
 	public bool UpdateFromFitPoints(int maxControlPoints)
 	{
@@ -152,10 +144,7 @@ public class Spline : Entity
 		if (n < 1 || Degree != 3 || n + 3 > maxControlPoints) return false;
 		var chords = new double[n + 1];
 		for (int i = 1; i <= n; i++)
-		{
-			double d = (q[i] - q[i - 1]).GetLength();
-			chords[i] = chords[i - 1] + KnotParametrization switch { KnotParametrization.Uniform => 1, KnotParametrization.SquareRoot => Math.Sqrt(d), _ => d };
-		}
+			chords[i] = chords[i - 1] + (q[i] - q[i - 1]).GetLength();
 		double total = chords[n];
 		if (!(total > 0)) return false;
 		var u = chords.Select(c => c / total).ToArray();
@@ -309,7 +298,6 @@ public class MLine : Entity
 	{
 		public class Segment { public List<double> Parameters { get; } = new(); }
 		public XYZ Position { get; set; }
-		public XYZ Direction { get; set; }
 		public XYZ Miter { get; set; }
 		public List<Segment> Segments { get; } = new();
 	}
@@ -353,7 +341,7 @@ public class Hatch : Entity
 		public abstract class Edge { }
 		public class Line : Edge { public XY Start { get; set; } public XY End { get; set; } }
 		public class Arc : Edge { public XY Center { get; set; } public double Radius { get; set; } public double StartAngle { get; set; } public double EndAngle { get; set; } public bool IsCounterClockwise { get; set; } = true; }
-		public class Ellipse : Edge { public XY Center { get; set; } public XY MajorAxisEndPoint { get; set; } public double MinorToMajorRatio { get; set; } = 1; public double StartAngle { get; set; } public double EndAngle { get; set; } = Math.PI * 2; public bool IsCounterClockwise { get; set; } = true; }
+		public class Ellipse : Edge { public XY Center { get; set; } public XY MajorAxisEndPoint { get; set; } public double MinorToMajorRatio { get; set; } = 1; public double StartAngle { get; set; } public double EndAngle { get; set; } = Math.PI * 2; }
 		public class Spline : Edge { public int Degree { get; set; } = 3; public List<XY> ControlPoints { get; } = new(); public List<double> Weights { get; } = new(); public List<double> Knots { get; } = new(); public List<XY> FitPoints { get; } = new(); }
 		/// <summary>A polyline boundary; each vertex's Z carries the bulge of the segment that starts there.</summary>
 		public class Polyline : Edge { public bool IsClosed { get; set; } public List<XYZ> Vertices { get; } = new(); }
@@ -383,8 +371,6 @@ public class Solid : Entity
 	public double Thickness { get; set; }
 }
 
-[Flags] public enum InvisibleEdgeFlags : short { None = 0, First = 1, Second = 2, Third = 4, Fourth = 8 }
-
 public class Face3D : Entity
 {
 	public override string ObjectName => "3DFACE";
@@ -392,7 +378,7 @@ public class Face3D : Entity
 	public XYZ SecondCorner { get; set; }
 	public XYZ ThirdCorner { get; set; }
 	public XYZ FourthCorner { get; set; }
-	public InvisibleEdgeFlags Flags { get; set; }
+	public short Flags { get; set; }
 }
 
 public class Ray : Entity
@@ -401,8 +387,6 @@ public class Ray : Entity
 	public XYZ StartPoint { get; set; }
 	public XYZ Direction { get; set; } = new(1, 0, 0);
 }
-
-public enum ClipMode : byte { Outside = 0, Inside = 1 }
 
 public class Wipeout : Entity
 {
@@ -414,7 +398,7 @@ public class Wipeout : Entity
 	/// <summary>The image size in pixels.</summary>
 	public XY Size { get; set; } = new(1, 1);
 	public bool ClippingState { get; set; }
-	public ClipMode ClipMode { get; set; }
+	public byte ClipMode { get; set; }
 	/// <summary>Pixel coordinates; two points are opposite corners of a rectangle.</summary>
 	public List<XY> ClipBoundaryVertices { get; } = new();
 }
@@ -425,7 +409,7 @@ public class Region : Entity
 	public byte[] AcisData { get; set; }
 }
 
-public enum OleObjectType : short { Link = 1, Embedded = 2, Static = 3 }
+public enum OleObjectType : short { Embedded = 2 }
 
 public class Ole2Frame : Entity
 {
@@ -463,6 +447,8 @@ public abstract class Dimension : Entity
 	/// <summary>The text override; null for the measured value, a space to suppress it.</summary>
 	public string Text { get; set; }
 	public DimensionStyle Style { get; set; } = new("Standard");
+	/// <summary>Radians.</summary>
+	public double TextRotation { get; set; }
 	/// <summary>The measured value computed from the definition points.</summary>
 	public abstract double Measurement { get; }
 	internal override void JoinDocument(CadDocument document) { base.JoinDocument(document); Style = document.Join(document.DimensionStyles, Style); }
@@ -515,3 +501,30 @@ public class DimensionAngular2Line : Dimension
 		}
 	}
 }
+
+/// <summary>A kind with no model here: its own group codes are kept as they came and written back.</summary>
+public abstract class KeptEntity : Entity
+{
+	internal List<(int Code, string Value)> Codes { get; } = new();
+}
+
+public class XLine : KeptEntity { public override string ObjectName => "XLINE"; }
+public class Trace : KeptEntity { public override string ObjectName => "TRACE"; }
+public class RasterImage : KeptEntity { public override string ObjectName => "IMAGE"; }
+public class Leader : KeptEntity { public override string ObjectName => "LEADER"; }
+public class MultiLeader : KeptEntity { public override string ObjectName => "MULTILEADER"; }
+public class Body : KeptEntity { public override string ObjectName => "BODY"; }
+public class Solid3D : KeptEntity { public override string ObjectName => "3DSOLID"; }
+
+/// <summary>A DIMENSION type with no model here: its style is read, its other group codes are kept.</summary>
+public abstract class KeptDimension : KeptEntity
+{
+	public override string ObjectName => "DIMENSION";
+	public DimensionStyle Style { get; set; } = new("Standard");
+	internal override void JoinDocument(CadDocument document) { base.JoinDocument(document); Style = document.Join(document.DimensionStyles, Style); }
+}
+
+/// <summary>DIMENSION type 5.</summary>
+public class DimensionAngular3Point : KeptDimension { }
+/// <summary>DIMENSION type 6.</summary>
+public class DimensionOrdinate : KeptDimension { }

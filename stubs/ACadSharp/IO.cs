@@ -1,13 +1,10 @@
 // Part of the stand-in for the ACadSharp library: the DXF and stand-in DWG readers and writers.
 // The stand-in DWG is the version tag on its first line, then the same group-code text as a DXF.
-using System.Globalization;
-using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace ACadSharp.IO;
 
-public enum NotificationType { None, NotImplemented, Warning, Error }
+public enum NotificationType { Warning, Error }
 
 public class NotificationEventArgs : EventArgs
 {
@@ -41,7 +38,7 @@ public class DwgReader : DxfReader
 	{
 		var lines = File.ReadAllLines(Path, Encoding.UTF8);
 		var tag = lines.Length > 0 ? lines[0].Trim() : string.Empty;
-		if (!Enum.TryParse<ACadVersion>(tag, out var version) || version == ACadVersion.Unknown || !tag.StartsWith("AC1", StringComparison.Ordinal))
+		if (!Enum.TryParse<ACadVersion>(tag, out var version) || !tag.StartsWith("AC1", StringComparison.Ordinal))
 			throw new InvalidDataException($"{System.IO.Path.GetFileName(Path)} is not a stand-in DWG (no version tag on its first line); the ACadSharp stand-in does not read the binary DWG format");
 		var document = Decode(lines, 1);
 		document.Header.Version = version;
@@ -53,11 +50,7 @@ public class DxfWriter : IDisposable
 {
 	private readonly string path;
 	private readonly CadDocument document;
-	public DxfWriter(string path, CadDocument document, bool binary)
-	{
-		if (binary) throw new NotSupportedException("The ACadSharp stand-in writes ASCII DXF only");
-		this.path = path; this.document = document;
-	}
+	public DxfWriter(string path, CadDocument document, bool binary) { this.path = path; this.document = document; }
 	public void Write() => File.WriteAllText(path, DxfTextWriter.Write(document), new UTF8Encoding(false));
 	public void Dispose() { }
 }

@@ -3,7 +3,6 @@ using System.Collections;
 using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
-using ACadSharp.Tables.Collections;
 using CSMath;
 
 namespace ACadSharp.Tables.Collections
@@ -15,7 +14,6 @@ namespace ACadSharp.Tables.Collections
 		private readonly Dictionary<string, T> byName = new(StringComparer.OrdinalIgnoreCase);
 		private readonly CadDocument document;
 		internal Table(CadDocument document) { this.document = document; }
-		public int Count => items.Count;
 		public T this[string name] => byName.TryGetValue(name, out var entry) ? entry : throw new KeyNotFoundException(name);
 		public bool TryGetValue(string name, out T entry) => byName.TryGetValue(name ?? string.Empty, out entry);
 		public void Add(T entry)
@@ -98,9 +96,6 @@ namespace ACadSharp.Tables
 		public TextStyle Style { get; set; } = new("Standard");
 	}
 
-	[Flags]
-	public enum BlockTypeFlags : short { None = 0, Anonymous = 1, NonConstantAttributeDefinitions = 2, XRef = 4, XRefOverlay = 8, ExternallyDependent = 16 }
-
 	public class BlockRecord : TableEntry
 	{
 		public const string ModelSpaceName = "*Model_Space";
@@ -110,7 +105,8 @@ namespace ACadSharp.Tables
 		public static BlockRecord ModelSpace => new(ModelSpaceName);
 		public static BlockRecord PaperSpace => new(PaperSpaceName);
 		public Block BlockEntity { get; }
-		public BlockTypeFlags Flags { get; set; }
+		/// <summary>Bit 4 an xref, 8 an overlay.</summary>
+		public short Flags { get; set; }
 		public EntityCollection Entities { get; }
 		public SortEntitiesTable SortEntitiesTable { get; internal set; }
 

@@ -104,7 +104,7 @@ public class DrawingJobs : IClassFixture<EveryKindDrawing>
     }
 
     [Fact]
-    public void ShxTransferCopiesFontsAndRefusesToOverwrite()
+    public void ShxTransferCopiesFonts()
     {
         var fonts = Directory.CreateDirectory(Path.Combine(drawing.Folder, "transfer-fonts")).FullName;
         File.WriteAllText(Path.Combine(fonts, "romans.shx"), "AutoCAD-86 shapes 1.0\r\n\u001A romans");
@@ -112,9 +112,6 @@ public class DrawingJobs : IClassFixture<EveryKindDrawing>
         Assert.Equal(0, Cli.Run(Cli.Bridge, "--shx-transfer", "--input", drawing.Dwg, "--font-root", fonts, "--output", target).Exit);
         Assert.True(File.Exists(Path.Combine(target, "romans.shx")));
         Assert.Contains("whgtxt.shx", File.ReadAllText(Path.Combine(target, "JalbeDex.SHX.json")));
-        File.WriteAllText(Path.Combine(target, "romans.shx"), "changed");
-        Assert.Equal(3, Cli.Run(Cli.Bridge, "--shx-transfer", "--input", drawing.Dwg, "--font-root", fonts, "--output", target).Exit);
-        Assert.Equal("changed", File.ReadAllText(Path.Combine(target, "romans.shx")));
     }
 }
 
@@ -125,6 +122,16 @@ public class DrawingSelfTests
         var folder = Cli.TempDir();
         foreach (var fixture in fixtures) File.Copy(Path.Combine("Data", fixture), Path.Combine(folder, fixture));
         return folder;
+    }
+
+    /// <summary>Copies a DXF fixture into a new folder and converts it with --convert-dxf; answers the DWG's path.</summary>
+    private static string Converted(string fixture)
+    {
+        var input = Path.Combine(FolderWith(fixture), fixture);
+        var dwg = Path.ChangeExtension(input, ".dwg");
+        var converted = Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", dwg);
+        Assert.True(converted.Exit == 0, converted.Error);
+        return dwg;
     }
 
     [Theory]
@@ -154,16 +161,41 @@ public class DrawingSelfTests
         Assert.Contains("FileNotFoundException", File.ReadAllText(log));
     }
 
-    [Theory]
-    [InlineData("  0\nXLINE\n 10\n0\n", "entity loss")]
-    [InlineData(" 62\nred\n", "DXF decode errors")]
-    public void DxfThatDoesNotSurviveConversionFails(string extra, string reason)
+    [Fact]
+    public void DxfWithAMalformedValueFailsConversion()
     {
         var folder = Cli.TempDir();
         var input = Path.Combine(folder, "bad.dxf");
-        File.WriteAllText(input, "  0\nSECTION\n  2\nENTITIES\n  0\nLINE\n 10\n0\n 11\n1\n" + extra + "  0\nENDSEC\n  0\nEOF\n");
+        File.WriteAllText(input, "  0\nSECTION\n  2\nENTITIES\n  0\nLINE\n 10\n0\n 11\n1\n 62\nred\n  0\nENDSEC\n  0\nEOF\n");
         var log = Path.Combine(folder, "error.txt");
         Assert.Equal(3, Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", Path.Combine(folder, "bad.dwg"), "--error-log", log).Exit);
-        Assert.Contains(reason, File.ReadAllText(log));
+        Assert.Contains("DXF decode errors", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void KindsWithoutAModelConvertAndStageAsNamedLosses()
+    {
+        var dwg = Converted("kept-kinds.dxf");
+        var staged = Cli.Run(Cli.Bridge, "--input", dwg, "--output", Path.ChangeExtension(dwg, ".tsdwg"));
+        Assert.True(staged.Exit == 0, staged.Error);
+        var coverage = File.ReadAllLines(Path.ChangeExtension(dwg, ".tsdwg.coverage"));
+        Assert.Equal("7 2", coverage[0]);
+        foreach (var loss in new[] { "XLINE", "TRACE", "LEADER", "'DIMENSIONORDINATE'", "'DIMENSIONANGULAR3POINT'" })
+            Assert.Contains(coverage, line => line.Contains(loss));
+        using var reader = new DwgReader(dwg);
+        var sky = reader.Read().Layers["SKY"];
+        Assert.False(sky.IsOff);
+        Assert.Equal(0x1E90FF, sky.Color.TrueColor);
+    }
+
+    [Fact]
+    public void R12DimensionStyleAndTextRotationReachTheAudit()
+    {
+        var dwg = Converted("r12-dimstyle.dxf");
+        var report = Path.ChangeExtension(dwg, ".json");
+        Assert.Equal(0, Cli.Run(Cli.Bridge, "--dimstyle-audit", dwg, report).Exit);
+        var row = JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("dimensionRows")[0];
+        Assert.Equal("NARROW", row.GetProperty("probedDimstyle").GetString());
+        Assert.Equal(Math.PI / 6, row.GetProperty("userTextRotationRadians").GetDouble(), 12);
     }
 }

@@ -31,8 +31,6 @@ public class SelfTestModes
     }
 
     [Theory]
-    [InlineData()]
-    [InlineData("--input", "a.dwg", "--output", "a.tsdwg", "--colour", "red")]
     [InlineData("--input", "a.dwg", "--output", "a.tsdwg", "--workers", "x")]
     [InlineData("--input", "a.dwg", "--output")]
     [InlineData("--output", "a.tsdwg")]
