@@ -75,7 +75,8 @@ internal static class AcisPlanarRegion
                     if (!seen.Add(coedge) || seen.Count > 100000) throw new InvalidDataException("invalid REGION coedge cycle");
                     var c = Ref(coedge, "coedge"); var edge = Ref(Pointer(c, 6), "edge");
                     var a = Point(Pointer(edge, 3)); var b = Point(Pointer(edge, 5));
-                    var curveIndex = Pointer(edge, 8); var curve = records[curveIndex];
+                    var curveIndex = Pointer(edge, 8); if (curveIndex < 0 || curveIndex >= records.Count) throw new InvalidDataException("invalid SAB curve reference");
+                    var curve = records[curveIndex];
                     var sub = new List<V>();
                     if (curve.Kind == "straight-curve") { sub.Add(a); sub.Add(b); }
                     else if (curve.Kind == "ellipse-curve")

@@ -22,13 +22,14 @@ internal sealed class DimStyleRegistry
     private static string HandleKey(string raw) { var s = raw.Trim(); if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) s = s[2..]; while (s.Length > 1 && s[0] == '0') s = s[1..]; return s.ToUpperInvariant(); }
     internal static DimStyleRegistry Read(object document)
     {
-        // Names and handles share one case-insensitive map. Handles are stored under a "#" prefix.
+        // Names and handles share one case-insensitive map. Handles are stored under a line-break
+        // prefix, which no trimmed name starts with.
         var rows = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase); var table = CadAccess.TryGet(document, "DimensionStyles") ?? CadAccess.TryGet(document, "DimStyles");
         var count = 0; List<DimStyleSnapshot> snapshots = new();
         foreach (var row in CadAccess.Enumerate(table)) {
             count++; var name = CadAccess.String(CadAccess.TryGet(row, "Name")).Trim(); var handle = CadAccess.String(CadAccess.TryGet(row, "Handle")).Trim();
             if (name.Length > 0 && !rows.TryAdd(name, row)) throw new InvalidDataException("Duplicate DIMSTYLE name: " + name);
-            if (handle.Length > 0 && !rows.TryAdd("#" + HandleKey(handle), row)) throw new InvalidDataException("Duplicate DIMSTYLE handle: " + handle);
+            if (handle.Length > 0 && !rows.TryAdd("\n" + HandleKey(handle), row)) throw new InvalidDataException("Duplicate DIMSTYLE handle: " + handle);
             if (name.Length == 0 || name.Contains('\n') || name.Contains('\r')) throw new InvalidDataException("DIMSTYLE table row has an invalid name");
             if (snapshots.Count >= 100000) throw new InvalidDataException("DIMSTYLE table exceeds limit");
             var props = new List<KeyValuePair<string,string>>();
@@ -69,7 +70,7 @@ internal sealed class DimStyleRegistry
         var handle = CadAccess.String(CadAccess.TryGet(style, "Handle") ?? CadAccess.TryGet(entity, "DimensionStyleHandle") ?? CadAccess.TryGet(entity, "DimStyleHandle")).Trim();
         // A handle match wins over a name match. If neither matches, the style object read from
         // the entity is returned as it is.
-        if (handle.Length > 0 && rows.TryGetValue("#" + HandleKey(handle), out var byHandle)) return byHandle;
+        if (handle.Length > 0 && rows.TryGetValue("\n" + HandleKey(handle), out var byHandle)) return byHandle;
         return name.Length > 0 && rows.TryGetValue(name, out var byName) ? byName : style;
     }
 }

@@ -101,6 +101,7 @@ internal static class DwgExport
 		string? code;
 		var section = string.Empty;
 		var expectingSectionName = false;
+		var countedEntity = false;
 		long count = 0;
 		var modelEntityNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
@@ -115,6 +116,7 @@ internal static class DwgExport
 			// the file is cut short.
 			var value = reader.ReadLine() ?? throw new InvalidDataException("Truncated DXF group-value pair");
 			code = code.Trim();
+			if (code == "0") countedEntity = false;
 			if (code == "0" && value.Equals("SECTION", StringComparison.OrdinalIgnoreCase))
 				expectingSectionName = true;
 			else if (code == "2" && expectingSectionName)
@@ -126,7 +128,16 @@ internal static class DwgExport
 				section = string.Empty;
 			else if (code == "0" && section.Equals("ENTITIES", StringComparison.OrdinalIgnoreCase) &&
 				modelEntityNames.Contains(value.Trim()))
+			{
 				count++;
+				countedEntity = true;
+			}
+			// Group 67 = 1 puts the entity just counted in paper space, so it is taken back out.
+			else if (code == "67" && countedEntity && value.Trim() == "1")
+			{
+				count--;
+				countedEntity = false;
+			}
 		}
 		return count;
 	}

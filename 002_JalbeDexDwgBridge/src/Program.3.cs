@@ -515,7 +515,9 @@ internal static class StagingWriter
             Stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
                 RetainedPayloadBufferLimit, FileOptions.SequentialScan);
             Reader = new BinaryReader(Stream, System.Text.Encoding.UTF8, leaveOpen: true);
-            HasRecord = ReadHeader();
+            // A header that does not read closes the file, since the caller never gets the cursor.
+            try { HasRecord = ReadHeader(); }
+            catch { Dispose(); throw; }
         }
 
         internal bool ReadHeader()

@@ -152,16 +152,15 @@ private static bool TryNormalizeOwnerLocal(
         !TryReadMatrix4(inverseTransform, out var worldToFilterStored)) return false;
     if (!TryCanonicalAffine(filterToWorldStored, out var filterToWorld) ||
         !TryCanonicalAffine(worldToFilterStored, out var worldToFilter)) return false;
-    // The stored forward transform is inverted rather than trusted as is. Each point is mapped
-    // back through the inverse of InsertTransform and then through InverseInsertTransform, so a
-    // pair whose parts disagree still yields block coordinates.
-    if (!TryInverse4(filterToWorld, out var modelToFilter)) return false;
+    // A singular forward transform is rejected. Each point is mapped from filter space through
+    // InsertTransform and then through InverseInsertTransform into block coordinates.
+    if (!TryInverse4(filterToWorld, out _)) return false;
     var normalized = new (double X, double Y)[raw.Length];
     for (var i = 0; i < raw.Length; i++) {
         // Boundary points are treated as planar, with z = 0 and w = 1. In the self-test, (110,220)
         // under an identity forward transform and an inverse translation of (-100,-200) becomes
         // (10,20).
-        var inOwnerInsert = Apply(modelToFilter, raw[i].X, raw[i].Y, 0, 1);
+        var inOwnerInsert = Apply(filterToWorld, raw[i].X, raw[i].Y, 0, 1);
         var inDrawingCs = Apply(worldToFilter, inOwnerInsert.x, inOwnerInsert.y, inOwnerInsert.z, inOwnerInsert.w);
         // A near-zero or non-finite w means a projective or broken matrix. The perspective divide
         // would then blow up, so the whole boundary is rejected.

@@ -233,7 +233,7 @@ internal sealed class DxfTextReader
 				document.Register(attribute);
 				continue;
 			}
-			(target ?? (Value(data, 67) == "1" ? document.PaperSpace : Record(BlockRecord.ModelSpaceName))).Entities.Add(entity);
+			(target ?? Record(Value(data, 67) == "1" ? BlockRecord.PaperSpaceName : BlockRecord.ModelSpaceName)).Entities.Add(entity);
 			polyline = entity as Polyline;
 			insert = entity as Insert;
 		}

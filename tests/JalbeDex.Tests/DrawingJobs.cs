@@ -63,6 +63,10 @@ public class DrawingJobs : IClassFixture<EveryKindDrawing>
         Assert.True(EntityNormalizer.TryNormalizeEntity(WorkClassifier.CreateItem(insert, -1, 0, new Dictionary<string, uint>()), blocks, out var staged, out var failure), failure?.Message);
         Assert.True(staged.ClipEnabled);
         Assert.Equal(new[] { (0.0, 0.0), (8.0, 0.0), (8.0, 6.0), (0.0, 6.0) }, staged.ClipPoints);
+        // A boundary transform that moves clip space by (2, 1) moves the staged boundary with it.
+        insert.SpatialFilter.InsertTransform = new CSMath.Matrix4 { M03 = 2, M13 = 1 };
+        Assert.True(EntityNormalizer.TryNormalizeEntity(WorkClassifier.CreateItem(insert, -1, 0, new Dictionary<string, uint>()), blocks, out var moved, out failure), failure?.Message);
+        Assert.Equal(new[] { (2.0, 1.0), (10.0, 1.0), (10.0, 7.0), (2.0, 7.0) }, moved.ClipPoints);
         Assert.Equal(("NUMBER", "D-101"), (staged.Attributes.Single().Tag, staged.Attributes.Single().Value));
         Assert.Equal((2, 3, 20.0, 15.0), (staged.Columns, staged.Rows, staged.ColumnSpacing, staged.RowSpacing));
         // The sort table gives the SOLID key 0x90 and the first LINE key 0x500: the SOLID paints first.
@@ -170,6 +174,19 @@ public class DrawingSelfTests
         var log = Path.Combine(folder, "error.txt");
         Assert.Equal(3, Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", Path.Combine(folder, "bad.dwg"), "--error-log", log).Exit);
         Assert.Contains("DXF decode errors", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void PaperSpaceEntitiesAreNotCountedAsModelEntityLoss()
+    {
+        var folder = Cli.TempDir();
+        var input = Path.Combine(folder, "sheet.dxf");
+        File.WriteAllText(input, "  0\nSECTION\n  2\nENTITIES\n  0\nLINE\n 10\n0\n 11\n1\n  0\nLINE\n 67\n1\n 10\n0\n 11\n420\n  0\nENDSEC\n  0\nEOF\n");
+        var converted = Cli.Run(Cli.Bridge, "--convert-dxf", "--input", input, "--output", Path.Combine(folder, "sheet.dwg"));
+        Assert.True(converted.Exit == 0, converted.Error);
+        using var reader = new DwgReader(Path.Combine(folder, "sheet.dwg"));
+        var document = reader.Read();
+        Assert.Equal((1, 1), (document.Entities.Count(), document.PaperSpace.Entities.Count()));
     }
 
     [Fact]
