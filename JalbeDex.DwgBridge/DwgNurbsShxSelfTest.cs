@@ -5,7 +5,7 @@ namespace JalbeDex.DwgBridge {
 /// End-to-end self-test that writes a real DWG, reads it back, and checks that splines, ellipses,
 /// text styles and SHX fonts survive normalization, staging and font transfer.
 /// </summary>
-internal static class PatchV1538vTests {
+internal static class DwgNurbsShxSelfTest {
     /// <summary>
     /// The default document's entities are removed so that every entity counted later was added by
     /// this test.

@@ -89,7 +89,7 @@ internal static class Program {
                 return 0;
             }
             if (args.Length == 2 && args[0] == "--v1538v-selftest") {
-                PatchV1538vTests.Run(args[1]);
+                DwgNurbsShxSelfTest.Run(args[1]);
                 return 0;
             }
             if (args.Length == 7 && args[0] == "--shx-transfer" && args[1] == "--input" && args[3] == "--font-root" && args[5] == "--output") {
