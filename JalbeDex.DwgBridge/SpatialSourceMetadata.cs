@@ -25,7 +25,7 @@ internal static class SpatialSourceMetadata
 	/// <summary>
 	/// Plans are cached per runtime type so the reflection lookups run once per entity class.
 	/// </summary>
-	private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, Plan> Plans = new System.Collections.Concurrent.ConcurrentDictionary<Type, Plan>();
+	private static readonly ConcurrentDictionary<Type, Plan> Plans = new ConcurrentDictionary<Type, Plan>();
 
 	private static readonly string[] PointNames = new string[28]
 	{
@@ -73,13 +73,13 @@ internal static class SpatialSourceMetadata
 		List<CollectionField> list = new List<CollectionField>();
 		foreach (Field item in Fields(type, new string[3] { "Vertices", "ControlPoints", "FitPoints" }))
 		{
-			Type type2 = (from t in item.Property.PropertyType.GetInterfaces().Append(item.Property.PropertyType)
+			Type elementType = (from t in item.Property.PropertyType.GetInterfaces().Append(item.Property.PropertyType)
 				where t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>)
 				select t).FirstOrDefault()?.GetGenericArguments()[0];
-			PropertyInfo propertyInfo = ((!(type2 != null)) ? null : (Property(type2, "Location") ?? Property(type2, "Position") ?? Property(type2, "Point")));
+			PropertyInfo coordinate = elementType == null ? null : (Property(elementType, "Location") ?? Property(elementType, "Position") ?? Property(elementType, "Point"));
 			// Collections whose elements, or whose element coordinates, are 2D XY values can never
 			// carry Z, so both Requires and Capture skip them.
-			list.Add(new CollectionField(item, type2 == typeof(CSMath.XY) || propertyInfo?.PropertyType == typeof(CSMath.XY)));
+			list.Add(new CollectionField(item, elementType == typeof(CSMath.XY) || coordinate?.PropertyType == typeof(CSMath.XY)));
 		}
 		return new Plan(Fields(type, PointNames), Fields(type, ScalarNames), list.ToArray());
 	}
@@ -91,9 +91,9 @@ internal static class SpatialSourceMetadata
 		{
 			return false;
 		}
-		if (value is CSMath.XYZ xYZ)
+		if (value is CSMath.XYZ xyz)
 		{
-			result = new CadVec3(xYZ.X, xYZ.Y, xYZ.Z);
+			result = new CadVec3(xyz.X, xyz.Y, xyz.Z);
 			if (!CadCoordinateTransform.Finite(result))
 			{
 				throw new InvalidDataException("invalid spatial source " + name);
@@ -120,74 +120,74 @@ internal static class SpatialSourceMetadata
 		// Requires also validates scalars and throws on non-finite values, so a malformed entity
 		// fails here even when it would otherwise be skipped.
 		bool requires = Requires(entity, Plans.GetOrAdd(entity.GetType(), MakePlan));
-		bool flag = entity is TextEntity or MText;
-		bool flag2 = entity is Ellipse;
+		bool isText = entity is TextEntity or MText;
+		bool isEllipse = entity is Ellipse;
 		// Only types whose name contains "Polyline" are read for per-vertex widths; other entities
 		// get empty width arrays.
-		object[] array = (entity.GetType().Name.Contains("Polyline", StringComparison.OrdinalIgnoreCase) ? CadAccess.Enumerate(CadAccess.TryGet(entity, "Vertices")).ToArray() : Array.Empty<object>());
+		object[] vertices = entity.GetType().Name.Contains("Polyline", StringComparison.OrdinalIgnoreCase) ? CadAccess.Enumerate(CadAccess.TryGet(entity, "Vertices")).ToArray() : Array.Empty<object>();
 		double constantWidth = CadAccess.Double(CadAccess.TryGet(entity, "ConstantWidth"), 0.0);
 		// A positive ConstantWidth overrides every per-vertex start and end width, so the two
 		// arrays stay the same length as the vertex list.
-		double[] array2 = array.Select((object v) => (constantWidth > 0.0) ? constantWidth : CadAccess.Double(CadAccess.TryGet(v, "StartWidth"), 0.0)).ToArray();
-		double[] array3 = array.Select((object v) => (constantWidth > 0.0) ? constantWidth : CadAccess.Double(CadAccess.TryGet(v, "EndWidth"), 0.0)).ToArray();
-		bool flag3 = array2.Any((double w) => w != 0.0) || array3.Any((double w) => w != 0.0);
+		double[] startWidths = vertices.Select(v => constantWidth > 0.0 ? constantWidth : CadAccess.Double(CadAccess.TryGet(v, "StartWidth"), 0.0)).ToArray();
+		double[] endWidths = vertices.Select(v => constantWidth > 0.0 ? constantWidth : CadAccess.Double(CadAccess.TryGet(v, "EndWidth"), 0.0)).ToArray();
+		bool hasWidths = startWidths.Any(w => w != 0.0) || endWidths.Any(w => w != 0.0);
 		// Widths must be finite and non-negative; !(w >= 0) also rejects NaN.
-		if (array2.Concat(array3).Any((double w) => !double.IsFinite(w) || !(w >= 0.0)))
+		if (startWidths.Concat(endWidths).Any(w => !double.IsFinite(w) || !(w >= 0.0)))
 		{
 			throw new InvalidDataException("Invalid original polyline width");
 		}
 		// A planar entity with no text, no ellipse and no non-zero width produces no block, and
 		// the caller receives null.
-		if (!requires && !flag && !flag2 && !flag3)
+		if (!requires && !isText && !isEllipse && !hasWidths)
 		{
 			return null;
 		}
 		List<(string Name, byte Type, double[] Values)> fields = new List<(string, byte, double[])>();
 		// The Planar marker is written only for non-text entities; text records planarity as the
 		// Text.Planar scalar instead.
-		if (!requires && !flag)
+		if (!requires && !isText)
 		{
 			fields.Add(("JalbeDex.Planar", 1, new double[1] { 1.0 }));
 		}
-		if (flag2)
+		if (isEllipse)
 		{
 			fields.Add(("JalbeDex.Ellipse", 1, new double[1] { 1.0 }));
 		}
-		if (flag3)
+		if (hasWidths)
 		{
-			fields.Add(("Polyline.StartWidths", 1, array2));
-			fields.Add(("Polyline.EndWidths", 1, array3));
+			fields.Add(("Polyline.StartWidths", 1, startWidths));
+			fields.Add(("Polyline.EndWidths", 1, endWidths));
 		}
-		if (flag)
+		if (isText)
 		{
 			void Scalar(string name, object value, double fallback)
 			{
-				double num = CadAccess.Double(value, fallback);
-				if (!double.IsFinite(num))
+				double number = CadAccess.Double(value, fallback);
+				if (!double.IsFinite(number))
 				{
-					num = fallback;
+					number = fallback;
 				}
-				fields.Add((name, 1, new double[1] { num }));
+				fields.Add((name, 1, new double[1] { number }));
 			}
-			object obj = CadAccess.TryGet(entity, "Style") ?? CadAccess.TryGet(entity, "TextStyle");
-			double num2 = CadAccess.Double(CadAccess.TryGet(entity, "WidthFactor"), 1.0);
+			object style = CadAccess.TryGet(entity, "Style") ?? CadAccess.TryGet(entity, "TextStyle");
+			double widthFactor = CadAccess.Double(CadAccess.TryGet(entity, "WidthFactor"), 1.0);
 			// A non-positive or non-finite width factor falls back to 1 so the derived effective
 			// width stays finite.
-			if (!(num2 > 0.0) || !double.IsFinite(num2))
+			if (!(widthFactor > 0.0) || !double.IsFinite(widthFactor))
 			{
-				num2 = 1.0;
+				widthFactor = 1.0;
 			}
-			double num3 = CadCoordinateTransform.WorldRotation(CadCoordinateTransform.Basis(entity), CadAccess.Double(CadAccess.TryGet(entity, "Rotation"), 0.0), out var width, out var height);
+			double rotation = CadCoordinateTransform.WorldRotation(CadCoordinateTransform.Basis(entity), CadAccess.Double(CadAccess.TryGet(entity, "Rotation"), 0.0), out var width, out var height);
 			Scalar("Text.Height", CadAccess.TryGet(entity, "Height"), 0.0);
-			Scalar("Text.StyleHeight", CadAccess.TryGet(obj, "Height"), 0.0);
-			Scalar("Text.StyleWidth", CadAccess.TryGet(obj, "Width"), 1.0);
-			Scalar("Text.WidthFactor", num2, 1.0);
+			Scalar("Text.StyleHeight", CadAccess.TryGet(style, "Height"), 0.0);
+			Scalar("Text.StyleWidth", CadAccess.TryGet(style, "Width"), 1.0);
+			Scalar("Text.WidthFactor", widthFactor, 1.0);
 			// Effective width scales the factor by the basis aspect, e.g. factor 0.8 with height 2
 			// and width 1 gives 1.6; a near-zero width keeps the plain factor.
-			Scalar("Text.EffectiveWidth", (width > 1E-18) ? (num2 * height / width) : num2, 1.0);
+			Scalar("Text.EffectiveWidth", width > 1E-18 ? widthFactor * height / width : widthFactor, 1.0);
 			Scalar("Text.Oblique", CadAccess.TryGet(entity, "ObliqueAngle") ?? CadAccess.TryGet(entity, "Oblique"), 0.0);
 			Scalar("Text.LineSpacing", CadAccess.TryGet(entity, "LineSpacingFactor"), 1.0);
-			Scalar("Text.Rotation", num3, 0.0);
+			Scalar("Text.Rotation", rotation, 0.0);
 			Scalar("Text.Planar", requires ? 0 : 1, 0.0);
 		}
 		foreach (Field item in Plans[entity.GetType()].Points)
@@ -197,36 +197,36 @@ internal static class SpatialSourceMetadata
 				fields.Add((item.Name, 3, new double[3] { result.X, result.Y, result.Z }));
 			}
 		}
-		foreach (Field item2 in Plans[entity.GetType()].Scalars)
+		foreach (Field scalar in Plans[entity.GetType()].Scalars)
 		{
-			object obj2 = Get(item2, entity);
-			if (obj2 != null)
+			object value = Get(scalar, entity);
+			if (value != null)
 			{
-				double num4 = CadAccess.Double(obj2, double.NaN);
-				if (!double.IsFinite(num4))
+				double number = CadAccess.Double(value, double.NaN);
+				if (!double.IsFinite(number))
 				{
-					throw new InvalidDataException("nonfinite source " + item2.Name);
+					throw new InvalidDataException("nonfinite source " + scalar.Name);
 				}
-				fields.Add((item2.Name, 1, new double[1] { num4 }));
+				fields.Add((scalar.Name, 1, new double[1] { number }));
 			}
 		}
-		foreach (CollectionField item3 in Plans[entity.GetType()].Collections)
+		foreach (CollectionField collection in Plans[entity.GetType()].Collections)
 		{
-			if (item3.IsXy)
+			if (collection.IsXy)
 			{
 				continue;
 			}
 			List<double> list = new List<double>();
-			foreach (object item4 in CadAccess.Enumerate(Get(item3.Field, entity)))
+			foreach (object element in CadAccess.Enumerate(Get(collection.Field, entity)))
 			{
 				// Vertex objects expose their coordinate through Location, Position or Point; when
 				// none of these exists, the item itself is tried as a point.
-				object value = ((item4 is CSMath.XYZ) ? item4 : (CadAccess.TryGet(item4, "Location") ?? CadAccess.TryGet(item4, "Position") ?? CadAccess.TryGet(item4, "Point") ?? item4));
-				if (Point(value, item3.Field.Name, out var result2))
+				object value = element is CSMath.XYZ ? element : (CadAccess.TryGet(element, "Location") ?? CadAccess.TryGet(element, "Position") ?? CadAccess.TryGet(element, "Point") ?? element);
+				if (Point(value, collection.Field.Name, out var point))
 				{
-					list.Add(result2.X);
-					list.Add(result2.Y);
-					list.Add(result2.Z);
+					list.Add(point.X);
+					list.Add(point.Y);
+					list.Add(point.Z);
 					// The list holds X, Y and Z per point, so 6,000,000 doubles are 2,000,000
 					// points, the same bound Requires enforces.
 					if (list.Count > 6000000)
@@ -237,35 +237,34 @@ internal static class SpatialSourceMetadata
 			}
 			if (list.Count > 0)
 			{
-				fields.Add((item3.Field.Name, 3, list.ToArray()));
+				fields.Add((collection.Field.Name, 3, list.ToArray()));
 			}
 		}
 		// Layout: field count, then per field the UTF-8 name length and bytes, a type byte (1
 		// scalar, 3 point triples), the value count and the doubles, all little-endian via
 		// BinaryWriter.
-		byte[] array4 = ExtendedEntityNormalizer.Encode(delegate(BinaryWriter w)
+		byte[] payload = ExtendedEntityNormalizer.Encode(delegate(BinaryWriter w)
 		{
 			w.Write((uint)fields.Count);
-			foreach (var (text, b, array5) in fields)
+			foreach (var (name, type, values) in fields)
 			{
-				byte[] bytes = Encoding.UTF8.GetBytes(text);
+				byte[] bytes = Encoding.UTF8.GetBytes(name);
 				w.Write((uint)bytes.Length);
 				w.Write(bytes);
-				w.Write(b);
-				w.Write((uint)array5.Length);
-				double[] array6 = array5;
-				foreach (double value2 in array6)
+				w.Write(type);
+				w.Write((uint)values.Length);
+				foreach (double value in values)
 				{
-					w.Write(value2);
+					w.Write(value);
 				}
 			}
 		});
 		// 67,108,864 bytes is 64 MiB, the upper bound on an encoded block.
-		if (array4.Length > 67108864)
+		if (payload.Length > 67108864)
 		{
 			throw new InvalidDataException("spatial source bytes exceed bound");
 		}
-		return new NCadSource(6, array4, 0u, 0u, null);
+		return new NCadSource(6, payload, 0u, 0u, null);
 	}
 
 	private static bool Requires(object entity, Plan plan)
@@ -274,34 +273,34 @@ internal static class SpatialSourceMetadata
 		{
 			// Normal counts as non-planar unless it is exactly (0,0,1); every other named point
 			// counts only when its Z is non-zero, so a point at Z = 0 leaves the entity planar.
-			if (Point(Get(point, entity), point.Name, out var result) && ((!(point.Name == "Normal")) ? (result.Z != 0.0) : (result.X != 0.0 || result.Y != 0.0 || result.Z != 1.0)))
+			if (Point(Get(point, entity), point.Name, out var result) && (point.Name != "Normal" ? result.Z != 0.0 : result.X != 0.0 || result.Y != 0.0 || result.Z != 1.0))
 			{
 				return true;
 			}
 		}
 		foreach (Field scalar in plan.Scalars)
 		{
-			object obj = Get(scalar, entity);
-			if (obj == null)
+			object value = Get(scalar, entity);
+			if (value == null)
 			{
 				continue;
 			}
-			double num = CadAccess.Double(obj, double.NaN);
-			if (!double.IsFinite(num))
+			double number = CadAccess.Double(value, double.NaN);
+			if (!double.IsFinite(number))
 			{
 				throw new InvalidDataException("nonfinite source " + scalar.Name);
 			}
-			bool num2;
+			bool spatial;
 			if (scalar.Name == "ZScale")
 			{
-				num2 = num != 1.0;
+				spatial = number != 1.0;
 			}
 			else
 			{
 				string name = scalar.Name;
-				num2 = (name == "Elevation" || name == "Thickness") && num != 0.0;
+				spatial = (name == "Elevation" || name == "Thickness") && number != 0.0;
 			}
-			if (num2)
+			if (spatial)
 			{
 				return true;
 			}
@@ -312,19 +311,19 @@ internal static class SpatialSourceMetadata
 			{
 				continue;
 			}
-			int num3 = 0;
+			int pointCount = 0;
 			foreach (object item in CadAccess.Enumerate(Get(collection.Field, entity)))
 			{
-				object value = ((item is CSMath.XYZ) ? item : (CadAccess.TryGet(item, "Location") ?? CadAccess.TryGet(item, "Position") ?? CadAccess.TryGet(item, "Point") ?? item));
-				if (Point(value, collection.Field.Name, out var result2))
+				object value = item is CSMath.XYZ ? item : (CadAccess.TryGet(item, "Location") ?? CadAccess.TryGet(item, "Position") ?? CadAccess.TryGet(item, "Point") ?? item);
+				if (Point(value, collection.Field.Name, out var point))
 				{
 					// This caps the count at 2,000,000 points, which matches the 6,000,000-double
 					// limit in Capture (three values per point).
-					if (++num3 > 2000000)
+					if (++pointCount > 2000000)
 					{
 						throw new InvalidDataException("source coordinate count exceeds bound");
 					}
-					if (result2.Z != 0.0)
+					if (point.Z != 0.0)
 					{
 						return true;
 					}
