@@ -42,8 +42,7 @@ internal static class CadCoordinateTransform
     internal static CadVec3 Vec(object? value)
     {
         (double x, double y, double z) = CadAccess.XYZ(value);
-        CadVec3 v = new(x, y, z);
-        return v;
+        return new(x, y, z);
     }
 
     internal static CadVec3 Normal(object entity)

@@ -30,7 +30,7 @@ namespace JalbeDex.DwgBridge
                 // Falls back to layer "0" as white, flags 9 (on and plottable), continuous, with
                 // the unset ACI sentinel and default lineweight, so entity layer indices always
                 // resolve.
-                norm.Layers.Add(new NLayer("0", 0xffffffu, 9, "Continuous", -32768, 0, -3, 0, ""));
+                norm.Layers.Add(new NLayer("0", 0xffffffu, 9, "Continuous", short.MinValue, 0, -3, 0, ""));
                 layerMap["0"] = 0;
             }
 
@@ -420,12 +420,12 @@ namespace JalbeDex.DwgBridge
                                        DimStyleRegistry dimensionStyles)
         {
             string type = NormalizedObjectName(e);
-            bool aligned = type == "ROTATEDDIMENSION" || type == "LINEARDIMENSION" || type == "DIMENSIONLINEAR";
-            bool parallel = type == "ALIGNEDDIMENSION" || type == "DIMENSIONALIGNED";
+            bool rotated = type == "ROTATEDDIMENSION" || type == "LINEARDIMENSION" || type == "DIMENSIONLINEAR";
+            bool aligned = type == "ALIGNEDDIMENSION" || type == "DIMENSIONALIGNED";
             bool radius = type == "DIMENSIONRADIUS" || type == "RADIALDIMENSION";
             bool diameter = type == "DIMENSIONDIAMETER" || type == "DIAMETERDIMENSION";
             bool angular2 = type == "DIMENSIONANGULAR2LINE" || type == "ANGULAR2LINEDIMENSION";
-            if (!aligned && !parallel && !radius && !diameter && !angular2)
+            if (!rotated && !aligned && !radius && !diameter && !angular2)
                 throw new InvalidDataException("DIMENSION subclass '" + type + "' unsupported by the native semantic model; source object retained in the untouched DWG. Supported: rotated, aligned, diametric, radial, 2-line angular");
             object p1 = CadAccess.TryGet(e, "FirstPoint") ?? CadAccess.TryGet(e, "FirstExtensionLinePoint") ??
                         CadAccess.TryGet(e, "FirstReferencePoint");
@@ -452,10 +452,10 @@ namespace JalbeDex.DwgBridge
             x.Ax = r1.X; x.Ay = r1.Y; x.Bx = r2.X; x.By = r2.Y; x.DimX = pl.X; x.DimY = pl.Y;
             // DimKind codes: 0 rotated/linear, 1 aligned, 2 two-line angular, 3 diametric, 4
             // radial.
-            x.DimKind = (byte)(radius ? 4 : diameter ? 3 : angular2 ? 2 : aligned ? 0 : 1);
+            x.DimKind = (byte)(radius ? 4 : diameter ? 3 : angular2 ? 2 : rotated ? 0 : 1);
             // Only rotated dimensions need a rotation, and a missing one fails the entity. Other
             // kinds store 0.
-            x.DimRotation = aligned ? CadAccess.Double(
+            x.DimRotation = rotated ? CadAccess.Double(
                 CadAccess.TryGet(e, "Rotation") ?? CadAccess.TryGet(e, "RotationAngle"), double.NaN) : 0;
             if (!double.IsFinite(x.DimRotation))
                 throw new InvalidDataException("DIMENSION rotation unavailable");
@@ -832,16 +832,16 @@ namespace JalbeDex.DwgBridge
                 // Neighbouring segments share their end points, giving 2·segments + 1 control
                 // points.
                 var points = new (double X, double Y)[segments * 2 + 1];
-                // Despite its name, this array holds the control weights: 1 at the segment end
-                // points and cos(half-angle) at the middle points, set in the loop below.
-                var knots = Enumerable.Repeat(1.0, points.Length).ToArray();
-                // Despite its name, this array is the knot vector: a clamped degree-2 vector of
-                // (2·segments + 1) + 3 entries with triple zeros at the start and ones at the end.
-                var mult = Enumerable.Repeat(1.0, segments * 2 + 4).ToArray(); mult[0] = mult[1] = mult[2] = 0.0;
+                // The control weights: 1 at the segment end points and cos(half-angle) at the
+                // middle points, set in the loop below.
+                var weights = Enumerable.Repeat(1.0, points.Length).ToArray();
+                // The knot vector: a clamped degree-2 vector of (2·segments + 1) + 3 entries with
+                // triple zeros at the start and ones at the end.
+                var knots = Enumerable.Repeat(1.0, segments * 2 + 4).ToArray(); knots[0] = knots[1] = knots[2] = 0.0;
                 // Interior knots are doubled at each segment joint, i/segments, so the curve is
                 // only C0 there and each quadratic segment stays exact. Example: 2 segments give
                 // 0,0,0,½,½,1,1,1.
-                for (int i = 1; i < segments; i++) { mult[2 * i + 1] = mult[2 * i + 2] = (double)i / segments; }
+                for (int i = 1; i < segments; i++) { knots[2 * i + 1] = knots[2 * i + 2] = (double)i / segments; }
                 (double X, double Y) Point(double t, double w)
                     => (center.Item1 + (major.Item1 * Math.Cos(t) + minor.Item1 * Math.Sin(t)) / w,
                         center.Item2 + (major.Item2 * Math.Cos(t) + minor.Item2 * Math.Sin(t)) / w);
@@ -851,13 +851,13 @@ namespace JalbeDex.DwgBridge
                     double halfWeight = Math.Cos((t1 - t0) / 2);
                     points[2 * i] = Point(t0, 1);
                     points[2 * i + 1] = Point((t0 + t1) / 2, halfWeight);
-                    points[2 * i + 2] = Point(t1, 1); knots[2 * i + 1] = halfWeight;
+                    points[2 * i + 2] = Point(t1, 1); weights[2 * i + 1] = halfWeight;
                 }
                 // A full ellipse ends exactly on its start point.
                 if (fullEllipse) points[^1] = points[0];
                 // Flag 1 marks the curve closed. Flags 4 and 8 are set on every ellipse record;
                 // their meaning lives in NSpline's consumer.
-                sp = new NSpline(2, (fullEllipse ? 1u : 0u) | 4u | 8u, points, mult, knots);
+                sp = new NSpline(2, (fullEllipse ? 1u : 0u) | 4u | 8u, points, knots, weights);
             }
             else
             {
@@ -1009,7 +1009,7 @@ namespace JalbeDex.DwgBridge
         static void NormalizeMText(object e, ref NEntity x, IReadOnlyDictionary<string, string> textStyles)
         {
             x.RequestedFont = ReadRequestedFont(e, textStyles);
-            CadAccess.Set2(CadAccess.Get(e, "InsertPoint") ?? CadAccess.Get(e, "Location"), out double px, out double py);
+            CadAccess.ReadXY(CadAccess.Get(e, "InsertPoint") ?? CadAccess.Get(e, "Location"), out double px, out double py);
             x.Ax = px; x.Ay = py;
             string plain = CadAccess.String(CadAccess.Get(e, "PlainText"));
             x.Text = CadAccess.String(CadAccess.Get(e, "Value") ?? CadAccess.Get(e, "Text"));
@@ -1193,7 +1193,7 @@ namespace JalbeDex.DwgBridge
                 throw new InvalidDataException("nonplanar/extruded SOLID is not a 2D filled face");
             var basis = CadCoordinateTransform.Basis(e);
             // SOLID stores its third and fourth corners in crossed order.
-            var corners = DeduplicateLoop(new List<(double, double)> { basis.Point(new CadVec3(raw[0].X, raw[0].Y, raw[0].Z)), basis.Point(new CadVec3(raw[1].X, raw[1].Y, raw[1].Z)), basis.Point(new CadVec3(raw[3].X, raw[3].Y, raw[3].Z)), basis.Point(new CadVec3(raw[2].X, raw[2].Y, raw[2].Z)) });
+            var corners = DeduplicateLoop(new List<(double, double)> { basis.Point(raw[0]), basis.Point(raw[1]), basis.Point(raw[3]), basis.Point(raw[2]) });
             if (corners.Length < 3) throw new InvalidDataException("degenerate SOLID boundary");
             x.Paths = new[] { corners };
             x.Closed = true;
