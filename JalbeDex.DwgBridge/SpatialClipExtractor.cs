@@ -149,9 +149,9 @@ private static bool TryNormalizeOwnerLocal(
     var inverseTransform = CadAccess.TryGet(filter, "InverseInsertTransform") ??
         CadAccess.TryGet(filter, "InverseBlockTransform");
     if (!TryReadMatrix4(filterTransform, out var filterToWorldStored) ||
-        !TryReadMatrix4(inverseTransform, out var worldToFilterStored)) return false;
+        !TryReadMatrix4(inverseTransform, out var worldToBlockStored)) return false;
     if (!TryCanonicalAffine(filterToWorldStored, out var filterToWorld) ||
-        !TryCanonicalAffine(worldToFilterStored, out var worldToFilter)) return false;
+        !TryCanonicalAffine(worldToBlockStored, out var worldToBlock)) return false;
     // A singular forward transform is rejected. Each point is mapped from filter space through
     // InsertTransform and then through InverseInsertTransform into block coordinates.
     if (!TryInverse4(filterToWorld, out _)) return false;
@@ -160,13 +160,13 @@ private static bool TryNormalizeOwnerLocal(
         // Boundary points are treated as planar, with z = 0 and w = 1. In the self-test, (110,220)
         // under an identity forward transform and an inverse translation of (-100,-200) becomes
         // (10,20).
-        var inOwnerInsert = Apply(filterToWorld, raw[i].X, raw[i].Y, 0, 1);
-        var inDrawingCs = Apply(worldToFilter, inOwnerInsert.x, inOwnerInsert.y, inOwnerInsert.z, inOwnerInsert.w);
+        var inWorld = Apply(filterToWorld, raw[i].X, raw[i].Y, 0, 1);
+        var inBlock = Apply(worldToBlock, inWorld.x, inWorld.y, inWorld.z, inWorld.w);
         // A near-zero or non-finite w means a projective or broken matrix. The perspective divide
         // would then blow up, so the whole boundary is rejected.
-        if (!double.IsFinite(inDrawingCs.w) || Math.Abs(inDrawingCs.w) < 1e-15) return false;
-        var x = inDrawingCs.x / inDrawingCs.w;
-        var y = inDrawingCs.y / inDrawingCs.w;
+        if (!double.IsFinite(inBlock.w) || Math.Abs(inBlock.w) < 1e-15) return false;
+        var x = inBlock.x / inBlock.w;
+        var y = inBlock.y / inBlock.w;
         if (!double.IsFinite(x) || !double.IsFinite(y) ||
             Math.Abs(x) > 1e15 || Math.Abs(y) > 1e15) return false;
         normalized[i] = (x, y);
