@@ -17,7 +17,7 @@ internal static class AcisPlanarRegion
         reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt32();
         // The three header strings are each a tag 7 plus a one-byte length, and their content is
         // read and discarded.
-        for (var i = 0; i < 3; i++) { if (reader.ReadByte() != 7) throw new InvalidDataException("SAB header string tag"); Header(reader.ReadByte()); }
+        for (var i = 0; i < 3; i++) { if (reader.ReadByte() != 7) throw new InvalidDataException("SAB header string tag"); ReadString(reader.ReadByte()); }
         for (var i = 0; i < 3; i++) if (reader.ReadByte() != 6 || !double.IsFinite(reader.ReadDouble())) throw new InvalidDataException("SAB header tolerance tag");
         var records = new List<Record>(); var current = new List<Token>(); var names = new List<string>(); var currentKind = ""; var ended = false;
         while (!ended && reader.BaseStream.Position < reader.BaseStream.Length)
@@ -27,9 +27,9 @@ internal static class AcisPlanarRegion
             {
                 case 4 or 12 or 21: value = reader.ReadInt32(); break;
                 case 6 or 23: value = reader.ReadDouble(); if (!double.IsFinite((double)value)) throw new InvalidDataException("non-finite SAB scalar"); break;
-                case 7: value = Header(reader.ReadByte()); break;
+                case 7: value = ReadString(reader.ReadByte()); break;
                 case 13 or 14:
-                    names.Add(Header(reader.ReadByte()));
+                    names.Add(ReadString(reader.ReadByte()));
                     if (tag == 13)
                     {
                         // Tag 14 parts pile up until a tag 13 closes the record name, so the parts
@@ -40,7 +40,7 @@ internal static class AcisPlanarRegion
                         if (currentKind.StartsWith("End-") || currentKind.StartsWith("Begin-")) ended = true;
                     }
                     break;
-                case 18: value = Header(reader.ReadInt32()); break;
+                case 18: value = ReadString(reader.ReadInt32()); break;
                 case 19 or 20: value = new V(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()); break;
                 case 17:
                     // Tag 17 ends a record, so one without a name is rejected, and the count is
@@ -130,7 +130,7 @@ internal static class AcisPlanarRegion
         if (loops.Count == 0) throw new InvalidDataException("REGION has no supported planar face");
         return [.. loops];
 
-        string Header(int length)
+        string ReadString(int length)
         {
             if (length < 0 || length > 1024 * 1024 || length > reader.BaseStream.Length - reader.BaseStream.Position) throw new InvalidDataException("SAB string exceeds bound");
             return Encoding.ASCII.GetString(reader.ReadBytes(length));

@@ -33,9 +33,9 @@ internal static class AcisRecovery
         var output = Path.Combine(Path.GetTempPath(), "jalbedex-acis-" + Guid.NewGuid().ToString("N") + ".bin");
         try
         {
-            var first = new ProcessStartInfo(tool) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-            first.ArgumentList.Add(input); first.ArgumentList.Add(output);
-            using (var process = Process.Start(first) ?? throw new IOException("Cannot start ACIS recovery reader"))
+            var startInfo = new ProcessStartInfo(tool) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+            startInfo.ArgumentList.Add(input); startInfo.ArgumentList.Add(output);
+            using (var process = Process.Start(startInfo) ?? throw new IOException("Cannot start ACIS recovery reader"))
             {
                 // Stderr is read asynchronously before waiting, so a full pipe cannot block the
                 // child until the timeout.

@@ -47,10 +47,10 @@ internal static class BoundedNormalizer
         var suppressedDiagnostics = 0;
         var definitionOwned = new HashSet<object>(ReferenceEqualityComparer.Instance);
         var definitionOwnedHandles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var increment = Math.Max(1, Environment.ProcessorCount);
+        var processors = Math.Max(1, Environment.ProcessorCount);
         // Zero or negative means one worker per processor; values are capped by the processor
         // count and then by MaxWorkers, so 32 cores gives 8.
-        var workers = requestedWorkers <= 0 ? increment : Math.Clamp(requestedWorkers, 1, increment);
+        var workers = requestedWorkers <= 0 ? processors : Math.Clamp(requestedWorkers, 1, processors);
         workers = Math.Clamp(workers, 1, MaxWorkers);
         // Requested sizes outside the range are clamped, for example 100 becomes 512.
         var batchLimit = Math.Clamp(requestedBatchEntities, 512, 16_384);

@@ -100,7 +100,7 @@ internal static class CadAccess
         try { return value is null ? fallback : Convert.ToInt32(value, CultureInfo.InvariantCulture); }
         catch { return fallback; }
     }
-    internal static void Set2(object value, out double x, out double y) { var point = XY(value); x = point.x; y = point.y; }
+    internal static void ReadXY(object value, out double x, out double y) { var point = XY(value); x = point.x; y = point.y; }
     internal static string Handle(object value) => String(Get(value, "Handle"));
     internal static uint Color(object color)
     {

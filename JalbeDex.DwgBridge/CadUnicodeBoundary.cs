@@ -19,9 +19,9 @@ internal static class CadUnicodeBoundary
         // Mixes Hangul, a supplementary CJK character, a combining accent, an emoji and a literal
         // backslash escape, so a round trip must keep surrogate pairs and combining marks exactly.
         string source = "한글𠀋中́😀\\U+D55C";
-        byte[] toRust = Encode(source);
+        byte[] encoded = Encode(source);
         // Also fails if "é" comes out as its one-byte Latin-1 form rather than UTF-8.
-        if (Decode(toRust) != source || Encode("é").AsSpan().SequenceEqual(Encoding.Latin1.GetBytes("é")))
+        if (Decode(encoded) != source || Encode("é").AsSpan().SequenceEqual(Encoding.Latin1.GetBytes("é")))
             throw new InvalidDataException("UTF-8 staging changed source Unicode scalars");
         foreach (string bad in new[] { "\uD800", "\uDC00", "a\uD800b", "\uD83D\uD83D" })
         {
